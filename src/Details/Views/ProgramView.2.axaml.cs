@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace StEditor.Infrastructure.Details.Views;
+
+public partial class ProgramView : UserControl
+{
+    public ProgramView()
+    {
+        InitializeComponent();
+    }
+}
