@@ -14,7 +14,7 @@ using LanguageServerProxy.Messages.Responses.Diagnostics;
 using StEditor.Application.BoundaryObjects;
 using StEditor.Infrastructure.Adapters.ViewModels;
 using StEditor.Infrastructure.Details;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using AvaloniaEdit.Document;
 using EditorModule.Messages.OnlineMode;
 using OnlineVariable = StEditor.Infrastructure.Adapters.ViewModels.OnlineVariableViewModel;

@@ -38,17 +38,6 @@ namespace StEditor.Infrastructure.Adapters
         BaseRenderer Create();
     }
 
-    /// <summary>
-    /// None is the zero value, so a default or unassigned VariableState reads as None.
-    /// </summary>
-    public enum VariableState
-    {
-        None,
-        ValueChanged,
-        ReadyToWriteImmediately,
-        ReadyToWrite
-    }
-
     namespace ViewModels
     {
         /// <summary>

@@ -105,16 +105,6 @@ class FunctionMessageAdapter : MessageConsumer
             HandleReturnAddressCommand<RemoveDebuggerMarkerCommand>(c => coordinator.Forward(header => 
                 removeDebuggerLocationServiceFactory.Create(c.Header.ReturnChannel, c.ComponentUId, header).Start(),
                 [c.ComponentUId])));
-        RegisterCommandHandler<ChangeFileNameByComponentCommand>(
-            HandleReturnAddressCommand<ChangeFileNameByComponentCommand>(c => coordinator.Forward(() => changeFileNameService.ChangeFunctionFileNameByName(c.ComponentUId, c.Header.ReturnChannel),
-                [c.ComponentUId])));
-        RegisterCommandHandler<UpdateDebuggerLocationCommand>(
-            HandleReturnAddressCommand<UpdateDebuggerLocationCommand>(c => coordinator.Forward(header =>
-                    updateDebuggerLocationOrchestratorFactory.Create(c.Header.ReturnChannel, c.ComponentUId, c.Range, header).Start(),
-                [c.ComponentUId])));
-        RegisterCommandHandler<RemoveDebuggerMarkerCommand>(
-            HandleReturnAddressCommand<RemoveDebuggerMarkerCommand>(c => coordinator.Forward(header => removeDebuggerLocationServiceFactory.Create(c.Header.ReturnChannel, c.ComponentUId, header).Start(),
-                [c.ComponentUId])));
         // VariableUIds is copied through a span into a new array before FList.CreateRange builds
         // the list, so the context holds a list built from a fresh array rather than the command's
         // own collection.

@@ -12,6 +12,7 @@ using FunctionalProgramming;
 using StEditor.Application;
 using StEditor.Application.Messages;
 using static FunctionalProgramming.Prelude;
+using OnlineVariablesMessage = StEditor.Application.Messages.OnlineVariablesMessage;
 
 namespace StEditor.Infrastructure.Adapters;
 

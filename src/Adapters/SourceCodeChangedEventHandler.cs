@@ -20,7 +20,6 @@ using UniformResourceName;
 
 namespace StEditor.Infrastructure.Adapters;
 
-using Aggregate.Services;
 
 /// <summary>
 /// Handle the event <see cref="SourceCodeChanged"/>.

@@ -9,6 +9,8 @@ using AgentModel.Contract;
 using FunctionalProgramming;
 using StEditor.Infrastructure.Adapters.Messages;
 using SourceCodeChanged = StEditor.Infrastructure.Adapters.Messages.SourceCodeChangesAggregator.SourceCodeChanged;
+using Channels = System.Threading.Channels;
+using StEditorPresenter = StEditor.Infrastructure.Adapters.Messages.StEditorPresenter;
 
 namespace StEditor.Infrastructure.Adapters;
 

@@ -17,6 +17,7 @@ using LanguageServerProxy.Messages;
 using LanguageServerProxy.Messages.Requests;
 using StEditor.Application.Messages;
 using StEditor.Infrastructure.Adapters.Lsp;
+using StEditorPresenter = StEditor.Infrastructure.Adapters.Messages.StEditorPresenter;
 
 namespace StEditor.Infrastructure.Adapters;
 

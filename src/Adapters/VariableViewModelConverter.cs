@@ -5,6 +5,7 @@
 using StEditor.Application.Domain.ProgramCode;
 using StEditor.Application.Messages;
 using StEditor.Infrastructure.Adapters.ViewModels;
+using VariableEditorPresenter = StEditor.Application.Messages.VariableEditorPresenter;
 
 namespace StEditor.Infrastructure.Adapters;
 

@@ -6,6 +6,7 @@ using System.Globalization;
 using Avalonia;
 using Avalonia.Media;
 using AvaloniaEdit.Editing;
+using AvaloniaEdit.Rendering;
 
 namespace StEditor.Infrastructure.Adapters.Margins;
 

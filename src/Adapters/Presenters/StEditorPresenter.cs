@@ -38,6 +38,8 @@ using StEditor.Infrastructure.Adapters.ViewModels;
 using StEditor.Infrastructure.Details;
 using UniformResourceName;
 using static FunctionalProgramming.Prelude;
+using EnableOnlineMode = StEditor.Application.Messages.EnableOnlineMode;
+using DisableOnlineMode = StEditor.Application.Messages.DisableOnlineMode;
 
 namespace StEditor.Infrastructure.Adapters.Presenters;
 
@@ -151,9 +153,9 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
                                       TaskScheduler.FromCurrentSynchronizationContext(),
                                       false);
             DocumentUrn = editorUrn;
-            ViewModel   = new StEditorViewModel(componentName: componentName,
+            ViewModel   = new StEditorViewModel(name: componentName,
                                                 componentType: componentType,
-                                                error: error);
+                                                nameErrorMessage: error);
 
             _errorHandler                  = errorHandler;
             _eventHandler                  = eventHandler;
@@ -193,14 +195,14 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
                                                  stCodeHighlightBrushesSelector: stCodeHighlightBrushesSelector,
                                                  autoCompletionWindow: autoCompletionWindow,
                                                  sourceCodeChangesAggregator: SourceCodeChangesAggregator,
-                                                 parent: this,
-                                                 lspDispatcher: _lspDispatcher,
+                                                 stEditorPresenter: this,
+                                                 languageServerProxy: _lspDispatcher,
                                                  diagnosticUnderlineBackgroundRendererFactory: diagnosticUnderlineBackgroundRendererFactory,
                                                  fileName: fileName,
                                                  componentUId: UniqueId,
                                                  editorUrn: editorUrn,
                                                  addNewBreakpointServiceFactory: addNewBreakpointServiceFactory,
-                                                 updateBreakpointsService: updateBreakpointCollectionService,
+                                                 updateBreakpointCollectionService: updateBreakpointCollectionService,
                                                  removeBreakpointServiceFactory: removeBreakpointServiceFactory);
             // Built even when online mode starts off, because EnableOnlineMode later hands this
             // same proxy to each new OnlineVariablesPresenter.

@@ -31,6 +31,7 @@ using StEditor.Infrastructure.Adapters.ViewModels;
 using StEditor.Infrastructure.Details;
 using UniformResourceName;
 using static FunctionalProgramming.EnumerableExtensions;
+using SourceCodeChanged = StEditor.Infrastructure.Adapters.Messages.SourceCodeChangesAggregator.SourceCodeChanged;
 
 namespace StEditor.Infrastructure.Adapters.Presenters;
 

@@ -46,6 +46,7 @@ internal sealed class OnlineVariablesViewModel : ObservableObject
                 new TemplateColumn<OnlineVariableViewModel>(Resources.VariablePreparedValueHeader, TreeNodePreparedValueResourceKey, null, GridLength.Parse("*"), new Avalonia.Controls.Models.TreeDataGrid.TemplateColumnOptions<OnlineVariableViewModel>(){MinWidth = GridLength.Parse("200")}),
             }
         };
+        TreeDataGridSource.RowSelection.SingleSelect = false;
     }
 
     /// <summary>

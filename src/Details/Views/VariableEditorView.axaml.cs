@@ -1,9 +1,7 @@
-using StEditor.Infrastructure.Details.SyntaxEditor;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using StEditor.Infrastructure.Adapters.ViewModels;
-using StEditor.Infrastructure.Details.ViewModels;
 
 namespace StEditor.Infrastructure.Details.Views;
 

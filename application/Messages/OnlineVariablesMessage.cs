@@ -1,0 +1,12 @@
+// Application layer of the ST editor plug-in (written for this repo): answers of the online-variable
+// proxy to a tab about a variable's prepared (forced or written) value.
+namespace StEditor.Application.Messages.OnlineVariablesMessage;
+
+public sealed record ApplyVariablePreparedValue(Guid VariableUId);
+
+public sealed record ResetVariablePreparedValue(Guid VariableUId);
+
+public sealed record ShowPreparedValueError(string ErrorMessage)
+{
+    public static ShowPreparedValueError WithError(string errorMessage) => new(errorMessage);
+}

@@ -1,0 +1,39 @@
+// Test helper: an agent / host event handler that records what it is sent.
+using System.Collections.Concurrent;
+using AgentModel.Contract;
+using EditorModule.MessageSystem;
+
+namespace StEditor.Tests;
+
+internal sealed class Recorder<T> : IAgent<T>, IEventHandler
+{
+    public ConcurrentQueue<object> Messages { get; } = new();
+
+    public string Name => "Recorder";
+
+    public Task Send(T message) => Send((object)message!);
+
+    public Task Send(object message)
+    {
+        Messages.Enqueue(message);
+        return Task.CompletedTask;
+    }
+
+    public StopWaiting Stop() => new(Task.CompletedTask);
+
+    public IEnumerable<TItem> Of<TItem>() => Messages.OfType<TItem>();
+}
+
+internal static class Wait
+{
+    /// <summary>Polls until the condition holds (agents handle messages on their own threads).</summary>
+    public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException();
+            await Task.Delay(10);
+        }
+    }
+}
