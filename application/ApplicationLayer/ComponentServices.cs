@@ -96,8 +96,8 @@ public interface IInitializeStEditorService
     Task Initialize(string fileName, IReadOnlyList<string> tokenTypes);
 }
 
-/// <summary>Builds a component's whole source (header line and body) from the editor text.</summary>
+/// <summary>Builds a component's whole source (one header line, then the declarations when given, then the editor text).</summary>
 public interface IParseSourceCodeService
 {
-    string Format(string componentType, string name, string text, string? returnType);
+    string Format(string componentType, string name, string text, string? declarations);
 }

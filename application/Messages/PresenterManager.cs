@@ -31,6 +31,9 @@ public sealed record AddNewFunctionPresenter(
     FunctionContent Content,
     string FunctionName,
     Error? FunctionError,
+    IImmutableList<VariableData> Variables,
+    IImmutableList<string> TypeNames,
+    IReadOnlyCollection<VariableError> Errors,
     string Title,
     Func<PresenterAdded, Task> OnPresenterAdded);
 
@@ -40,6 +43,9 @@ public sealed record AddNewFunctionBlockPresenter(
     ComponentContent Content,
     string FunctionBlockName,
     Error? FunctionBlockError,
+    IImmutableList<VariableData> Variables,
+    IImmutableList<string> TypeNames,
+    IReadOnlyCollection<VariableError> Errors,
     string Title,
     Func<PresenterAdded, Task> OnPresenterAdded);
 

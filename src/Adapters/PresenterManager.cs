@@ -164,8 +164,8 @@ internal class PresenterManager : BaseReplyAgent {
             _diagnosticUnderlineBackgroundRendererFactory, _addNewBreakpointServiceFactory,
             _updateBreakpointCollectionService, _removeBreakpointServiceFactory, _sessionId, _verifyOnlineVariableService);
         
-        // Only program views fill their variable editor here, using the message's variables, type
-        // names and errors, before the title is set.
+        // The variable editor is filled from the message's variables, type names and errors
+        // before the title is set.
         presenter.VariableEditorPresenter.Initialize(c.ComponentUId, c.Variables, c.TypeNames, c.Errors);
         presenter.UpdateTitle(c.Title);
 
@@ -179,8 +179,7 @@ internal class PresenterManager : BaseReplyAgent {
 
 
     /// <summary>
-    /// Same flow as for programs, except that the function's return type is also passed and no
-    /// variable editor initialization happens here.
+    /// Same flow as for programs, except that the function's return type is also passed.
     /// </summary>
     private Task Handle(AddNewFunctionPresenter c) {
         var presenter = new FunctionPresenter(c.ComponentUId, _errorHandler, _logAgent,
@@ -192,6 +191,7 @@ internal class PresenterManager : BaseReplyAgent {
             _updateOnlineVariableService, _addNewBreakpointServiceFactory,
             _updateBreakpointCollectionService, _removeBreakpointServiceFactory,
             _updateDiagnosticService, _componentValidationThrottle, _diagnosticUnderlineBackgroundRendererFactory, _eventHandler, _sessionId, _verifyOnlineVariableService);
+        presenter.VariableEditorPresenter.Initialize(c.ComponentUId, c.Variables, c.TypeNames, c.Errors);
         presenter.UpdateTitle(c.Title);
 
         _presenters[c.ComponentUId] = presenter;
@@ -212,6 +212,7 @@ internal class PresenterManager : BaseReplyAgent {
             _updateOnlineVariableService, _updateDiagnosticService, _componentValidationThrottle,
             _diagnosticUnderlineBackgroundRendererFactory, _eventHandler, _addNewBreakpointServiceFactory,
             _updateBreakpointCollectionService, _removeBreakpointServiceFactory, _sessionId, _verifyOnlineVariableService);
+        presenter.VariableEditorPresenter.Initialize(c.ComponentUId, c.Variables, c.TypeNames, c.Errors);
         presenter.UpdateTitle(c.Title);
 
         _presenters[c.ComponentUId] = presenter;

@@ -252,6 +252,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
             Registrator.RegisterHandler<ShowPreparedValueError>(Handle);
             Registrator.RegisterHandler<RemoveOnlineVariables>(Handle);
             Registrator.RegisterHandler<ShowDebuggerLocation>(Handle);
+            InitModification = ViewModel.GetHashCode();
         }
 
         /// <summary>

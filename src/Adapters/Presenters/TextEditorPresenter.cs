@@ -135,6 +135,7 @@ internal class TextEditorPresenter : ObservableObject
         TokenColorizingTransformer = new(tokenTypes, tokenModifiers, stCodeHighlightBrushesSelector);
         DebuggerLocationRenderer = new(stCodeHighlightBrushesSelector, DebuggerLocationViewModel);
         DiagnosticUnderlineBackgroundRenderer = diagnosticUnderlineBackgroundRendererFactory.Create();
+        _initModification = ViewModel.GetHashCode();
     }
     
     /// <summary>

@@ -127,6 +127,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters
 			ViewModel.Variables.Add(EmptyVariableViewModel.Instance);
 			ViewModel.VariableTypeSnippets = typeNames;
 			UpdateErrors(errors);
+			_initModification = ViewModel.GetHashCode();
 		}
 
 		private Task Handle(AddNewVariableByComponentUId m) =>

@@ -19,7 +19,7 @@ public class StEditorViewModel : ModifiableViewModel
         _nameError = nameErrorMessage;
     }
 
-    internal string Name
+    public string Name
     {
         get => _name;
         set => SetProperty(ref _name, value);

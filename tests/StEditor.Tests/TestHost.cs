@@ -1,0 +1,73 @@
+// Test helper: the headless Avalonia application and a host that starts the plug-in on a copy of
+// the example's sample project, as the example host does.
+using System.Collections.Concurrent;
+using AgentModel;
+using AgentModel.Contract;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using EditorModule.MessageSystem;
+using StEditor.Application;
+using StEditor.Infrastructure;
+using StEditor.Infrastructure.Adapters.Presenters;
+using UniformResourceName;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(StEditor.Tests.TestHost))]
+
+namespace StEditor.Tests;
+
+internal sealed class TestHost
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Avalonia.Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public Recorder<object> Events { get; } = new();
+    public ConcurrentQueue<Exception> Errors { get; } = new();
+    public string Folder { get; }
+    public StEditorPlugin Plugin { get; }
+
+    public TestHost()
+    {
+        Folder = Directory.CreateTempSubdirectory("steditor").FullName;
+        var sample = Path.Combine(FindRoot(), "example", "SampleProject", "POU");
+        Directory.CreateDirectory(Path.Combine(Folder, "POU"));
+        foreach (var file in Directory.GetFiles(sample))
+        {
+            File.Copy(file, Path.Combine(Folder, "POU", Path.GetFileName(file)));
+        }
+
+        var errors = Agent.Start<Exception>("errors", e => { Errors.Enqueue(e); return Task.CompletedTask; }, null, null, null);
+        var log = Agent.Start<LogMessage>("log", _ => Task.CompletedTask, null, null, null);
+        Plugin = new StEditorPlugin(Folder, Events, new MessageDispatcherWithConfirmation(), errors, log);
+    }
+
+    private static string FindRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(directory!.FullName, "example")))
+        {
+            directory = directory.Parent;
+        }
+
+        return directory.FullName;
+    }
+
+    public Guid UId(string name) => Plugin.Repository.Components.Single(c => c.Name == name).UId;
+
+    public async Task<StEditorPresenter> Open(string name, string pluginName = Constants.ProgramPluginName)
+    {
+        var factory = Plugin.DocumentFactories.Single(f => f.DocumentUrn == Urn.FromNss(pluginName));
+        return (StEditorPresenter)(await factory.CreateDocument(UId(name)))!;
+    }
+
+    /// <summary>Lets the UI thread run the agents' queued work until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException();
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+    }
+}
