@@ -7,8 +7,20 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using System.Collections.Immutable;
+using Avalonia.Controls.Models.TreeDataGrid;
+using Avalonia.VisualTree;
+using EditorModule.Messages;
+using EditorModule.Messages.CommandResults;
+using EditorModule.Messages.CommandResults.OnlineMode;
+using EditorModule.Messages.Commands;
+using EditorModule.Messages.Commands.OnlineMode;
 using EditorModule.Messages.Events;
+using EditorModule.Messages.Events.OnlineMode;
+using EditorModule.Messages.OnlineMode.Values;
 using EditorModule.MessageSystem;
+using EditorModule.OnlineMode;
+using StEditor.Infrastructure.Adapters.ViewModels;
 using StEditor.Application;
 using StEditor.Application.Domain;
 using StEditor.Infrastructure;
@@ -29,6 +41,8 @@ public sealed partial class HostComponent(Guid uId, string name, string type) : 
 public partial class MainWindow : Window, IEventHandler
 {
     private readonly StEditorPlugin _plugin;
+    private readonly PlcDevice _device;
+    private readonly string _projectFolder;
     private readonly ObservableCollection<HostComponent> _components = [];
     private readonly ObservableCollection<TabDocument> _tabs = [];
 
@@ -43,11 +57,10 @@ public partial class MainWindow : Window, IEventHandler
         Tabs.ItemsSource = _tabs;
         var errors = Agent.Start<Exception>("HostErrors", e => Show($"Error: {e.Message}"), null, null, null);
         var log = Agent.Start<LogMessage>("HostLog", m => Show(m.Text), null, null, null);
-        _plugin = new StEditorPlugin(projectFolder, this, new MessageDispatcherWithConfirmation(), errors, log);
-        foreach (var component in _plugin.Repository.Components)
-        {
-            _components.Add(new HostComponent(component.UId, component.Name, component.Type));
-        }
+        _projectFolder = projectFolder;
+        _device = new PlcDevice(Deliver);
+        _plugin = new StEditorPlugin(projectFolder, this, new MessageDispatcherWithConfirmation(), errors, log, _device);
+        RefreshComponents();
 
         Title = $"ST editor - {projectFolder}";
         _ = Deliver(new ProjectCreatedEvent { FileName = projectFolder });
@@ -67,6 +80,9 @@ public partial class MainWindow : Window, IEventHandler
                     break;
                 case ComponentErrorFixedEvent fixedEvent:
                     Mark(fixedEvent.ComponentUId, false);
+                    break;
+                case VariableValueChangedEvent changed:
+                    _ = _device.Handle(changed);
                     break;
                 default:
                     Show($"Event: {@event}");
@@ -127,5 +143,168 @@ public partial class MainWindow : Window, IEventHandler
         {
             _tabs.Remove(tab);
         }
+    }
+
+    /// <summary>The component list follows the project: new, renamed and removed components; a removed component's tab closes.</summary>
+    private void RefreshComponents()
+    {
+        var components = _plugin.Repository.Components;
+        var errors = _components.Where(c => c.HasError).Select(c => c.UId).ToHashSet();
+        _components.Clear();
+        foreach (var component in components)
+        {
+            _components.Add(new HostComponent(component.UId, component.Name, component.Type) { HasError = errors.Contains(component.UId) });
+        }
+
+        foreach (var tab in _tabs.Where(tab => components.All(c => c.UId != tab.UniqueId)).ToList())
+        {
+            tab.OnClose();
+            _tabs.Remove(tab);
+        }
+    }
+
+    private static string Describe(object result) => result switch
+    {
+        SuccessfulResult => "done",
+        FailedResult failed => $"failed: {failed.Message}",
+        SystemErrorResult error => $"error: {error.Exception.Message}",
+        BreakpointsResult breakpoints => $"{breakpoints.Breakpoints.Length} breakpoint(s): " +
+                                         string.Join(", ", breakpoints.Breakpoints.Select(b => $"line {b.Line}")),
+        _ => result.ToString() ?? string.Empty
+    };
+
+    /// <summary>Sends a command to the plug-in that owns it; its result comes back on the return channel to the status line.</summary>
+    private Task Command(string pluginName, string what, Func<CommandHeader, ReturnAddressCommand> create, Action<object>? onResult = null)
+    {
+        var header = new CommandHeader(new ReturnChannel(result =>
+        {
+            Dispatcher.UIThread.Post(() =>
+            {
+                Show($"{what}: {Describe(result)}");
+                RefreshComponents();
+                onResult?.Invoke(result);
+            });
+            return ValueTask.CompletedTask;
+        }));
+        return _plugin.MessageConsumers.First(c => c.PluginUrn == Urn.FromNss(pluginName)).Consume(create(header));
+    }
+
+    private Task ComponentCommand(string what, Func<CommandHeader, HostComponent, ReturnAddressCommand> create)
+        => Selected is { } component ? Command(PluginName(component.Type), $"{what} {component.Name}", header => create(header, component)) : Task.CompletedTask;
+
+    private string NameText => NameBox.Text?.Trim() ?? string.Empty;
+
+    private void OnCreate(object? sender, RoutedEventArgs e)
+        => _ = Command(PluginName((string)((MenuItem)sender!).Tag!), $"Create {NameText}",
+                       header => new CreateComponentCommand { Header = header, ComponentName = NameText, ComponentUId = Guid.NewGuid(), ComponentPath = _projectFolder });
+
+    private void OnImport(object? sender, RoutedEventArgs e)
+    {
+        var path = NameText;
+        var type = File.Exists(path) ? File.ReadLines(path).First().Split(' ')[0] : Component.Program;
+        _ = Command(PluginName(type), $"Import {path}",
+                    header => new OpenComponentFromFileCommand { Header = header, ComponentUId = Guid.NewGuid(), FileNames = [path] });
+    }
+
+    private void OnSave(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Save", (header, c) => new SaveComponentCommand { Header = header, ComponentUId = c.UId });
+
+    private void OnBuild(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Build", (header, c) => new BuildComponentCommand { Header = header, ComponentUId = c.UId });
+
+    private void OnVerify(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Verify", (header, c) => new VerifyComponentCommand { Header = header, ComponentUId = c.UId });
+
+    private void OnRollback(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Roll back", (header, c) => new RollbackComponentChangesCommand { Header = header, ComponentUId = c.UId });
+
+    private void OnRemove(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Remove", (header, c) => new RemoveComponentCommand { Header = header, ComponentUId = c.UId });
+
+    private void OnRename(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Rename", (header, c) => new RenameComponentCommand { Header = header, ComponentUId = c.UId, NewName = NameText });
+
+    private void OnSyncName(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Sync name", (header, c) => new SyncComponentNameCommand { Header = header, ComponentUId = c.UId, NewName = NameText });
+
+    private void OnChangeFileName(object? sender, RoutedEventArgs e)
+        => _ = ComponentCommand("Change file name", (header, c) => new ChangeFileNameByComponentCommand { Header = header, ComponentUId = c.UId });
+
+    private void OnReset(object? sender, RoutedEventArgs e)
+    {
+        foreach (var consumer in _plugin.MessageConsumers)
+        {
+            _ = Command(consumer.PluginUrn.Nss, $"Reset {consumer.PluginUrn}", header => new ResetCommand { Header = header });
+        }
+    }
+
+    private void OnRequestBreakpoints(object? sender, RoutedEventArgs e)
+        => _ = Command(Constants.ProgramPluginName, "Breakpoints", header => new RequestBreakpointsCommand { Header = header });
+
+    private void OnRemoveAllBreakpoints(object? sender, RoutedEventArgs e)
+        => _ = Command(Constants.ProgramPluginName, "Remove all breakpoints", header => new RemoveAllBreakpointsCommand { Header = header });
+
+    /// <summary>As a debugger would: the location is the line of the active tab's first breakpoint.</summary>
+    private void OnUpdateDebuggerLocation(object? sender, RoutedEventArgs e)
+    {
+        if (Tabs.SelectedItem is not TabDocument tab || _components.FirstOrDefault(c => c.UId == tab.UniqueId) is not { } component)
+        {
+            return;
+        }
+
+        _ = Command(Constants.ProgramPluginName, "Breakpoints", header => new RequestBreakpointsCommand { Header = header }, result =>
+        {
+            if (result is BreakpointsResult { Breakpoints: var breakpoints } && breakpoints.FirstOrDefault(b => b.ComponentUId == tab.UniqueId) is { } first)
+            {
+                _ = Command(PluginName(component.Type), "Debugger location", header => new UpdateDebuggerLocationCommand
+                {
+                    Header = header, ComponentUId = tab.UniqueId, Range = new SourceRange(first.Line, first.Offset, first.Line, first.Offset + 1)
+                });
+            }
+        });
+    }
+
+    private void OnShowDebuggerLocation(object? sender, RoutedEventArgs e)
+        => _ = Command(Constants.ProgramPluginName, "Show debugger location", header => new ShowDebuggerLocationCommand { Header = header });
+
+    private void OnRemoveDebuggerMarker(object? sender, RoutedEventArgs e)
+    {
+        if (Tabs.SelectedItem is TabDocument tab && _components.FirstOrDefault(c => c.UId == tab.UniqueId) is { } component)
+        {
+            _ = Command(PluginName(component.Type), "Remove debugger marker", header => new RemoveDebuggerMarkerCommand { Header = header, ComponentUId = tab.UniqueId });
+        }
+    }
+
+    /// <summary>The candidate breakpoint lines are the components' non-blank lines (as a PLC compiler would report them).</summary>
+    private void OnGoOnline(object? sender, RoutedEventArgs e)
+    {
+        var lines = _plugin.Repository.Components.SelectMany(c => c.Body.Split('\n').Select((text, index) => (c.UId, text, index)))
+                           .Where(l => !string.IsNullOrWhiteSpace(l.text))
+                           .Select(l => new BreakpointLocation(l.UId, l.index + 1, l.text.Length - l.text.TrimStart().Length));
+        _ = Command(Constants.ProgramPluginName, "Go online", header => new EnableOnlineModeCommand
+        {
+            Header = header, SessionId = Random.Shared.Next(1, 10000), PossibleBreakpoints = [.. lines]
+        });
+    }
+
+    private void OnGoOffline(object? sender, RoutedEventArgs e)
+        => _ = Command(Constants.ProgramPluginName, "Go offline", header => new DisableOnlineModeCommand { Header = header });
+
+    private void OnWritePreparedValues(object? sender, RoutedEventArgs e) => _ = _device.WritePreparedValues();
+
+    private void OnRemoveOnlineVariables(object? sender, RoutedEventArgs e)
+    {
+        if (Tabs.SelectedItem is not TabDocument tab || _components.FirstOrDefault(c => c.UId == tab.UniqueId) is not { } component)
+        {
+            return;
+        }
+
+        var selected = Tabs.GetVisualDescendants().OfType<TreeDataGrid>()
+                           .SelectMany(grid => grid.RowSelection?.SelectedItems.OfType<OnlineVariableViewModel>() ?? [])
+                           .Select(variable => variable.UniqueId);
+        _ = Command(PluginName(component.Type), "Remove online variables", header => new RemoveOnlineVariablesCommand
+        {
+            Header = header, ComponentUId = tab.UniqueId, VariableUIds = [.. selected]
+        });
     }
 }

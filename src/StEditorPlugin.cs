@@ -6,8 +6,10 @@
  */
 using AgentModel.Contract;
 using EditorModule.MessageSystem;
+using EditorModule.OnlineMode;
 using LanguageServerProxy;
 using StEditor.Application.ApplicationLayer;
+using StEditor.Application.ApplicationLayer.Debug;
 using StEditor.Application.Domain;
 using StEditor.Application.Messages.StEditorPresenter;
 using StEditor.Infrastructure.Adapters;
@@ -24,7 +26,8 @@ public sealed class StEditorPlugin
                           IEventHandler eventHandler,
                           IMessageDispatcherWithConfirmation coordinator,
                           IAgent<Exception> errorHandler,
-                          IAgent<LogMessage> logAgent)
+                          IAgent<LogMessage> logAgent,
+                          PlcDevice device)
     {
         Repository = ComponentRepository.Load(projectFolder);
         var brushes = CodeHighlightBrushesSelector.From(HighlightBrushes, new FileSystemService());
@@ -32,11 +35,31 @@ public sealed class StEditorPlugin
         var parseSourceCodeService = new ParseSourceCodeService();
         var updateDiagnosticService = new UpdateDiagnosticService(errorHandler, logAgent, languageServer);
         var componentValidationThrottle = new ComponentValidationThrottle(errorHandler, logAgent, eventHandler);
-        var presenterManager = new PresenterManager(errorHandler, logAgent,
+        var breakpointStore = new BreakpointStore();
+        PresenterManager presenterManager = null!;
+        var breakpointServices = new BreakpointServices(breakpointStore, Repository, new Lazy<IReplyAgent>(() => presenterManager), device, errorHandler);
+        presenterManager = new PresenterManager(errorHandler, logAgent,
             new AddNewVariableService(Repository), new ChangeVariableService(Repository), new RemoveVariableService(Repository),
             new SequentiallyMessageDispatcher(), new TaskDelayService(), languageServer, brushes, new AutoCompletionWindow(),
-            eventHandler, parseSourceCodeService, null!, updateDiagnosticService, componentValidationThrottle,
-            new DiagnosticUnderlineBackgroundRendererFactory(new DiagnosticRangeNormalizer()), null!, null!, null!, null!);
+            eventHandler, parseSourceCodeService, new ChangeOnlineVariableService(), updateDiagnosticService, componentValidationThrottle,
+            new DiagnosticUnderlineBackgroundRendererFactory(new DiagnosticRangeNormalizer()),
+            breakpointServices, breakpointServices, breakpointServices, new VerifyOnlineVariableService());
+        var updateOnlineVariableService = new UpdateOnlineVariableService(presenterManager, device);
+        var onlineModeServices = new OnlineModeServices(Repository, breakpointStore, presenterManager, device,
+                                                        new OnlineVariableReader(updateOnlineVariableService, errorHandler));
+        var debuggerLocationServices = new DebuggerLocationServices(presenterManager);
+        var addNewComponentService = new AddNewComponentService(Repository);
+        var saveComponentService = new SaveComponentService(Repository, presenterManager);
+        var buildComponentService = new BuildComponentService(Repository, presenterManager, languageServer, parseSourceCodeService);
+        var removeComponentService = new RemoveComponentService(Repository);
+        var resetAllService = new ResetAllService(Repository, componentValidationThrottle);
+        var changeFileNameService = new ChangeFileNameService(Repository, presenterManager, languageServer, parseSourceCodeService);
+        var openFromFileFactory = new OpenFromFileServiceOrchestratorFactory(Repository, errorHandler, logAgent);
+        var verifyFactory = new VerifyComponentOrchestratorFactory(Repository, presenterManager, languageServer, parseSourceCodeService,
+                                                                   componentValidationThrottle, errorHandler, logAgent);
+        var rollbackFactory = new RollbackComponentOrchestratorFactory(Repository, presenterManager, errorHandler, logAgent);
+        var renameFactory = new RenameComponentOrchestratorFactory(Repository, presenterManager, languageServer, parseSourceCodeService,
+                                                                   errorHandler, logAgent);
         var initializeTextDocumentServiceFactory = new InitializeTextDocumentServiceFactory(errorHandler, logAgent, updateDiagnosticService, languageServer);
         var openService = new OpenComponentInEditorService(Repository, presenterManager, parseSourceCodeService);
         var initializeStEditorService = new InitializeStEditorService(languageServer, presenterManager, errorHandler);
@@ -49,12 +72,19 @@ public sealed class StEditorPlugin
         ];
         MessageConsumers =
         [
-            new ProgramMessageAdapter(errorHandler, null!, null!, coordinator, null!, null!, null!, null!, null!, null!, brushes, null!,
-                                      null!, null!, null!, null!, initializeStEditorService, null!, null!, null!, null!, null!, null!, null!),
-            new FunctionMessageAdapter(errorHandler, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, coordinator,
-                                       null!, null!, null!, null!, null!),
-            new FunctionBlockMessageAdapter(errorHandler, null!, null!, null!, null!, null!, null!, null!, null!, null!, null!, coordinator,
-                                            null!, null!, null!, null!, null!),
+            new ProgramMessageAdapter(errorHandler, removeComponentService, addNewComponentService, coordinator, resetAllService,
+                                      saveComponentService, rollbackFactory, renameFactory, buildComponentService, openFromFileFactory, brushes,
+                                      updateOnlineVariableService, renameFactory, changeFileNameService, verifyFactory, onlineModeServices,
+                                      initializeStEditorService, debuggerLocationServices, debuggerLocationServices, onlineModeServices,
+                                      breakpointServices, breakpointServices, onlineModeServices, debuggerLocationServices),
+            new FunctionMessageAdapter(errorHandler, addNewComponentService, saveComponentService, openFromFileFactory, removeComponentService,
+                                       renameFactory, rollbackFactory, resetAllService, buildComponentService, renameFactory, changeFileNameService,
+                                       coordinator, verifyFactory, debuggerLocationServices, debuggerLocationServices, onlineModeServices,
+                                       debuggerLocationServices),
+            new FunctionBlockMessageAdapter(errorHandler, addNewComponentService, openFromFileFactory, saveComponentService, removeComponentService,
+                                            renameFactory, resetAllService, rollbackFactory, buildComponentService, renameFactory,
+                                            changeFileNameService, coordinator, verifyFactory, debuggerLocationServices, debuggerLocationServices,
+                                            onlineModeServices, debuggerLocationServices),
             new GlobalVariableListMessageAdapter(errorHandler.Send)
         ];
     }

@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using EditorModule.MessageSystem;
+using EditorModule.OnlineMode;
 using StEditor.Application;
 using StEditor.Infrastructure;
 using StEditor.Infrastructure.Adapters.Presenters;
@@ -24,6 +25,7 @@ internal sealed class TestHost
     public ConcurrentQueue<Exception> Errors { get; } = new();
     public string Folder { get; }
     public StEditorPlugin Plugin { get; }
+    public PlcDevice Device { get; }
 
     public TestHost()
     {
@@ -37,7 +39,8 @@ internal sealed class TestHost
 
         var errors = Agent.Start<Exception>("errors", e => { Errors.Enqueue(e); return Task.CompletedTask; }, null, null, null);
         var log = Agent.Start<LogMessage>("log", _ => Task.CompletedTask, null, null, null);
-        Plugin = new StEditorPlugin(Folder, Events, new MessageDispatcherWithConfirmation(), errors, log);
+        Device = new PlcDevice(Deliver, TimeSpan.FromMilliseconds(50));
+        Plugin = new StEditorPlugin(Folder, Events, new MessageDispatcherWithConfirmation(), errors, log, Device);
     }
 
     private static string FindRoot()
@@ -50,6 +53,9 @@ internal sealed class TestHost
 
         return directory.FullName;
     }
+
+    /// <summary>Hands a command or event to every consumer of the plug-in, as the host does.</summary>
+    public Task Deliver(object message) => Task.WhenAll(Plugin.MessageConsumers.Select(consumer => consumer.Consume(message)));
 
     public Guid UId(string name) => Plugin.Repository.Components.Single(c => c.Name == name).UId;
 

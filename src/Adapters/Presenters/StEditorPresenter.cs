@@ -252,6 +252,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
             Registrator.RegisterHandler<ShowPreparedValueError>(Handle);
             Registrator.RegisterHandler<RemoveOnlineVariables>(Handle);
             Registrator.RegisterHandler<ShowDebuggerLocation>(Handle);
+            Registrator.RegisterHandler<ReplaceContent>(Handle);
             InitModification = ViewModel.GetHashCode();
         }
 
@@ -315,6 +316,16 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
             VariableEditorPresenter.Handle(command);
             TextEditor.MarkAsSaved();
             UpdateTitle(null);
+        }
+
+        /// <summary>
+        /// Shows the saved state again (roll back): the editor text, whose change reaches the
+        /// language server like any edit, and the variable table.
+        /// </summary>
+        private void Handle(ReplaceContent c)
+        {
+            TextEditor.ViewModel.Editor.Text = c.Text;
+            VariableEditorPresenter.Initialize(UniqueId, c.Variables, c.TypeNames, []);
         }
 
         /// <summary>
