@@ -103,6 +103,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters
 			// with 3 variables plus the placeholder, Count is 4 and only rows 0 to 2 enable
 			// removal.
 			RemoveVariableCommand = new DataGridRelayCommand(new AsyncRelayCommand(OnRemoveVariable, () => ViewModel.SelectedRowIndex >= 0 && ViewModel.SelectedRowIndex < ViewModel.Variables.Count - 1));
+			ViewModel.PropertyChanged += (_, _) => RemoveVariableCommand.NotifyCanExecuteChanged();
 
 			// Requests sent through the dispatcher reach the matching service through the Handle
 			// overloads below.
@@ -225,17 +226,17 @@ namespace StEditor.Infrastructure.Adapters.Presenters
 
 		/// <summary>
 		/// Runs on the agent's scheduler; message types not listed here complete without any
-		/// effect.
+		/// effect. Every handled reply notifies VariablesUpdated subscribers.
 		/// </summary>
 		private Task HandleMessage(object command)
-			=> command switch
+			=> (command switch
 			{
 				AddNewVariable c => HandleInsertNewVariable(c),
 				UpdateErrors c => HandleUpdateErrors(c),
 				RemoveVariable c => HandleRemoveVariable(c),
 				SourceCodeChanged => HandleUpdateTitle(),
 				_ => Task.CompletedTask
-			};
+			}).Then(RaiseVariablesUpdated);
 
 		/// <summary>
 		/// A source change leaves the table unchanged and only notifies VariablesUpdated

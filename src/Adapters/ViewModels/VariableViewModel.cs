@@ -53,7 +53,7 @@ public sealed class VariableViewModel : BaseVariableViewModel
     public void ClearErrors()
     {
         _errors.Clear();
-        OnPropertyChanged("Item[]");
+        OnPropertyChanged("Item");
     }
 
     public void SetError(IReadOnlyCollection<string> propertyNames, string message)
@@ -63,7 +63,7 @@ public sealed class VariableViewModel : BaseVariableViewModel
             _errors[propertyName] = message;
         }
 
-        OnPropertyChanged("Item[]");
+        OnPropertyChanged("Item");
     }
 
     public override IEnumerable<object> GetEqualityAttributes()
