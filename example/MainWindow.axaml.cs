@@ -301,7 +301,8 @@ public partial class MainWindow : Window, IEventHandler
 
         var selected = Tabs.GetVisualDescendants().OfType<TreeDataGrid>()
                            .SelectMany(grid => grid.RowSelection?.SelectedItems.OfType<OnlineVariableViewModel>() ?? [])
-                           .Select(variable => variable.UniqueId);
+                           .Select(variable => variable.UniqueId).ToList();
+        _device.Remove(selected);
         _ = Command(PluginName(component.Type), "Remove online variables", header => new RemoveOnlineVariablesCommand
         {
             Header = header, ComponentUId = tab.UniqueId, VariableUIds = [.. selected]

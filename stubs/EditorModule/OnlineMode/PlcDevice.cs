@@ -87,6 +87,17 @@ public sealed class PlcDevice(Func<object, Task> answer, TimeSpan period)
         }
     }
 
+    /// <summary>Stops streaming the variables (and the members of an instance among them), as when the host stops watching them.</summary>
+    public void Remove(IEnumerable<Guid> variableUIds)
+    {
+        lock (_gate)
+        {
+            var removed = _cells.Where(c => variableUIds.Contains(c.UId)).ToList();
+            _cells.RemoveAll(c => removed.Any(r => r.ComponentUId == c.ComponentUId
+                                                   && (r == c || c.Name.StartsWith(r.Name + ".", StringComparison.Ordinal))));
+        }
+    }
+
     /// <summary>The component a streamed variable belongs to (null when the device does not hold it).</summary>
     public Guid? ComponentOf(Guid variableUId)
     {
