@@ -4,13 +4,17 @@ using System.Collections.Concurrent;
 using AgentModel;
 using AgentModel.Contract;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using EditorModule.MessageSystem;
 using EditorModule.OnlineMode;
 using StEditor.Application;
 using StEditor.Infrastructure;
 using StEditor.Infrastructure.Adapters.Presenters;
+using StEditor.Infrastructure.Details;
 using UniformResourceName;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(StEditor.Tests.TestHost))]
@@ -63,6 +67,21 @@ internal sealed class TestHost
     {
         var factory = Plugin.DocumentFactories.Single(f => f.DocumentUrn == Urn.FromNss(pluginName));
         return (StEditorPresenter)(await factory.CreateDocument(UId(name)))!;
+    }
+
+    /// <summary>Shows the tab in a headless window with the host's themes, so its editor and margins load.</summary>
+    public static Window Show(StEditorPresenter tab)
+    {
+        if (!Avalonia.Application.Current!.Styles.OfType<FluentTheme>().Any())
+        {
+            Avalonia.Application.Current.Styles.Add(new FluentTheme());
+            Avalonia.Application.Current.Styles.Add(new StyleInclude(new Uri("avares://StEditor.Tests/"))
+                                                    { Source = new Uri("avares://AvaloniaEdit/Themes/Fluent/AvaloniaEdit.xaml") });
+        }
+
+        var window = new Window { Width = 900, Height = 700, Content = tab, DataTemplates = { new ViewLocator() } };
+        window.Show();
+        return window;
     }
 
     /// <summary>Lets the UI thread run the agents' queued work until the condition holds.</summary>

@@ -172,7 +172,7 @@ internal class TextEditorPresenter : ObservableObject
     /// <summary>
     /// PossibleBreakpointLineNumbers and PossibleBreakpointOffsets are parallel lists, so the
     /// line's index picks its first-code offset; a line that is not a candidate gives index -1 and
-    /// nothing is added. The offset is passed as the column, and the new breakpoint starts
+    /// nothing is added. The offset plus one is passed as the column, and the new breakpoint starts
     /// Unresolved. It is added to the margin before the service is created. The service receives
     /// the online or offline configuration message and is started only after that send completes.
     /// </summary>
@@ -182,7 +182,7 @@ internal class TextEditorPresenter : ObservableObject
                          .Map(_ => BreakpointMarginViewModel.PossibleBreakpointLineNumbers.IndexOf(lineNumber))
                          .Where(index => !int.IsNegative(index))
                          .Bind(index => TryCreateBreakpointBy(lineNumber, 
-                                                              BreakpointMarginViewModel.PossibleBreakpointOffsets[index],
+                                                              BreakpointMarginViewModel.PossibleBreakpointOffsets[index] + 1,
                                                               BreakpointDisplayState.Unresolved))
                          .Tap(breakpoint => BreakpointMarginViewModel.Breakpoints.Add(breakpoint))
                          .Map(breakpoint =>

@@ -14,9 +14,9 @@ public sealed class BreakpointViewModel : ObservableObject
 {
     public TextAnchor Anchor { get; }
     /// <summary>
-    /// A plain auto-property, so assigning it raises no PropertyChanged.
+    /// Raises PropertyChanged on a change, so the margin redraws the breakpoint's line.
     /// </summary>
-    public BreakpointDisplayState State { get; set; }
+    public BreakpointDisplayState State { get; set => SetProperty(ref field, value); }
 
     public BreakpointViewModel(TextAnchor anchor,
                                BreakpointDisplayState state)
