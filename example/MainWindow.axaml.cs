@@ -145,16 +145,19 @@ public partial class MainWindow : Window, IEventHandler
         }
     }
 
-    /// <summary>The component list follows the project: new, renamed and removed components; a removed component's tab closes.</summary>
+    /// <summary>The component list follows the project: new, renamed and removed components (the selection stays); a removed component's tab closes.</summary>
     private void RefreshComponents()
     {
         var components = _plugin.Repository.Components;
         var errors = _components.Where(c => c.HasError).Select(c => c.UId).ToHashSet();
+        var selected = Selected?.UId;
         _components.Clear();
         foreach (var component in components)
         {
             _components.Add(new HostComponent(component.UId, component.Name, component.Type) { HasError = errors.Contains(component.UId) });
         }
+
+        Components.SelectedItem = _components.FirstOrDefault(c => c.UId == selected);
 
         foreach (var tab in _tabs.Where(tab => components.All(c => c.UId != tab.UniqueId)).ToList())
         {

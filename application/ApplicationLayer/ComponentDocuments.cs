@@ -80,10 +80,10 @@ internal sealed class ComponentDocuments(
         await Open(new FileIdentifier(newFileName), source);
     }
 
-    /// <summary>The error diagnostics as `Line n: message`, one per entry.</summary>
+    /// <summary>The error diagnostics as `Line n: message`, one per entry (n counts from 1, as the editor's margin does).</summary>
     public static IReadOnlyList<string> Errors(IEnumerable<DiagnosticMessage> diagnostics)
         => [.. diagnostics.Where(d => d.Severity == DiagnosticMessageSeverity.Error)
-                          .Select(d => $"Line {d.Range.Start.Line}: {d.Message}")];
+                          .Select(d => $"Line {d.Range.Start.Line + 1}: {d.Message}")];
 
     public static Urn PluginUrnOf(string componentType) => Urn.FromNss(componentType switch
     {

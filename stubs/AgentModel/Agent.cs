@@ -28,8 +28,30 @@ public static class Agent
                                      IAgent<LogMessage>? logAgent, TaskScheduler? scheduler)
         => new Mailbox<T>(name, handle, null, onError, scheduler);
 
-    /// <summary>An agent whose Post queues without waiting; handlers run one at a time as with Start.</summary>
+    /// <summary>An agent whose Post hands the message to handle at once, without waiting for it: the caller's
+    /// handle (another agent's Send) has queued it before Post returns, so it keeps its order with later sends.</summary>
     public static ISyncAgent StartSync(string name, Func<object, Task> handle, Func<Exception, Task>? onError,
                                        IAgent<LogMessage>? logAgent, TaskScheduler? scheduler, bool flag)
-        => new Mailbox(name, handle, null, onError, scheduler);
+        => new SyncAgent(name, handle, onError);
+}
+
+internal sealed class SyncAgent(string name, Func<object, Task> handle, Func<Exception, Task>? onError) : ISyncAgent
+{
+    public string Name => name;
+
+    public void Post(object message) => _ = Send(message);
+
+    public async Task Send(object message)
+    {
+        try
+        {
+            await handle(message);
+        }
+        catch (Exception ex) when (onError is not null)
+        {
+            await onError(ex);
+        }
+    }
+
+    public StopWaiting Stop() => new(Task.CompletedTask);
 }

@@ -61,6 +61,18 @@ internal sealed class TestHost
     /// <summary>Hands a command or event to every consumer of the plug-in, as the host does.</summary>
     public Task Deliver(object message) => Task.WhenAll(Plugin.MessageConsumers.Select(consumer => consumer.Consume(message)));
 
+    /// <summary>Sends a command to the named plug-in's consumer, as the host does, and answers the one result
+    /// its return channel gets.</summary>
+    public async Task<object> Command(string pluginName, Func<CommandHeader, ReturnAddressCommand> create)
+    {
+        var results = new Recorder<object>();
+        var header = new CommandHeader(new ReturnChannel(result => new ValueTask(results.Send(result))));
+        var consumed = Plugin.MessageConsumers.Single(c => c.PluginUrn == Urn.FromNss(pluginName)).Consume(create(header));
+        await Until(() => !results.Messages.IsEmpty);
+        await consumed;
+        return results.Messages.Single();
+    }
+
     public Guid UId(string name) => Plugin.Repository.Components.Single(c => c.Name == name).UId;
 
     public async Task<StEditorPresenter> Open(string name, string pluginName = Constants.ProgramPluginName)
