@@ -4,6 +4,7 @@ using System.Collections.Immutable;
 using System.Text;
 using StEditor.Application.BoundaryObjects;
 using StEditor.Application.BoundaryObjects.Exceptions;
+using StEditor.Application.Domain.ProgramCode;
 
 namespace StEditor.Application.Domain;
 
@@ -33,7 +34,7 @@ public sealed class ComponentRepository
         "STRING", "WSTRING"
     ];
 
-    private static readonly string[] Scopes = ["VAR", "VAR_INPUT", "VAR_OUTPUT", "VAR_IN_OUT", "VAR_TEMP", "VAR_STAT"];
+    private static readonly string[] Scopes = [.. Enum.GetValues<VariableScopeEnum>().Select(scope => scope.GetInputValue())];
 
     private readonly Lock _gate = new();
     private readonly string _folder;
