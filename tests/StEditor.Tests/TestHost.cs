@@ -81,14 +81,16 @@ internal sealed class TestHost
         return (StEditorPresenter)(await factory.CreateDocument(UId(name)))!;
     }
 
-    /// <summary>Shows the tab in a headless window with the host's themes, so its editor and margins load.</summary>
-    public static Window Show(StEditorPresenter tab)
+    /// <summary>Shows the tab (or its variable table, as the host does) in a headless window with the host's themes, so its editor and margins load.</summary>
+    public static Window Show(object tab)
     {
         if (!Avalonia.Application.Current!.Styles.OfType<FluentTheme>().Any())
         {
             Avalonia.Application.Current.Styles.Add(new FluentTheme());
             Avalonia.Application.Current.Styles.Add(new StyleInclude(new Uri("avares://StEditor.Tests/"))
                                                     { Source = new Uri("avares://AvaloniaEdit/Themes/Fluent/AvaloniaEdit.xaml") });
+            Avalonia.Application.Current.Styles.Add(new StyleInclude(new Uri("avares://StEditor.Tests/"))
+                                                    { Source = new Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") });
         }
 
         var window = new Window { Width = 900, Height = 700, Content = tab, DataTemplates = { new ViewLocator() } };

@@ -1,4 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using StEditor.Application;
 using StEditor.Infrastructure.Adapters.Presenters;
@@ -68,5 +72,24 @@ public class VariableTableTests
 
         await TestHost.Until(() => !table.ViewModel.Variables.Contains(added));
         await TestHost.Until(() => tab.Title == "Counter");
+    }
+
+    [AvaloniaFact]
+    public async Task Typing_into_the_type_cell_editor_changes_the_type()
+    {
+        var host = new TestHost();
+        var table = (await host.Open("Counter", Constants.FunctionBlockPluginName)).VariableEditorPresenter;
+        var window = TestHost.Show(table);
+        var grid = window.GetVisualDescendants().OfType<DataGrid>().Single();
+
+        grid.SelectedItem = table.ViewModel.Variables.OfType<VariableViewModel>().Single(v => v.VariableName == "count");
+        grid.CurrentColumn = grid.Columns[3];
+        grid.BeginEdit();
+        Dispatcher.UIThread.RunJobs();
+        window.KeyTextInput("LREAL");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+
+        await TestHost.Until(() => host.Plugin.Repository.Components.Single(c => c.Name == "Counter")
+                                       .Variables.Single(v => v.Name == "count").TypeName == "LREAL");
     }
 }
