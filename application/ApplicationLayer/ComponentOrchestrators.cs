@@ -93,13 +93,19 @@ public sealed class VerifyComponentOrchestrator : ComponentCommandSaga
         AddStep("CheckCode", CheckCode);
     }
 
+    /// <summary>The clash that Verify reports and an opened tab shows at once, or null.</summary>
+    internal static Error? NameConflict(ComponentRepository repository, Component component)
+        => repository.Components.Any(c => c.UId != component.UId
+                                          && string.Equals(c.Name, component.Name, StringComparison.OrdinalIgnoreCase))
+            ? new Error("Name conflict", $"Another component is already named '{component.Name}'.")
+            : null;
+
     private async Task CheckName()
     {
         var component = _repository.Get(_componentUId);
-        var clash = _repository.Components.Any(c => c.UId != component.UId
-                                                    && string.Equals(c.Name, component.Name, StringComparison.OrdinalIgnoreCase));
-        var message = $"Another component is already named '{component.Name}'.";
-        Option<Error> error = clash ? Some(new Error("Name conflict", message)) : None;
+        var conflict = NameConflict(_repository, component);
+        var clash = conflict is not null;
+        Option<Error> error = clash ? Some(conflict!) : None;
         if (await _documents.TabOf(_componentUId) is { } tab)
         {
             await tab.Send(new UpdateNameIntersectionError(error));
@@ -111,7 +117,7 @@ public sealed class VerifyComponentOrchestrator : ComponentCommandSaga
             : new ComponentErrorFixedEvent { SenderPluginUrn = pluginUrn, ComponentUId = _componentUId });
         if (clash)
         {
-            _problems.Add(message);
+            _problems.Add(conflict!.ErrorMessage);
         }
     }
 
@@ -138,8 +144,8 @@ public sealed class RollbackComponentOrchestratorFactory(
         => new RollbackComponentOrchestrator(repository, presenterManager, errorHandler, logAgent, context);
 }
 
-/// <summary>Reads the component from its file again; an open tab gets the saved name, text and variables
-/// (ReplaceContent) and is marked as saved.</summary>
+/// <summary>Reads the component from its file again; an open tab gets the saved name, text, variables and their
+/// errors (ReplaceContent) and is marked as saved.</summary>
 public sealed class RollbackComponentOrchestrator : ComponentCommandSaga
 {
     private readonly ComponentRepository _repository;
@@ -167,7 +173,8 @@ public sealed class RollbackComponentOrchestrator : ComponentCommandSaga
         }
 
         await tab.Send(new UpdateName(_component!.Name, _component.FilePath));
-        await tab.Send(new ReplaceContent(_component.Body, _component.Variables, _repository.TypeNames()));
+        await tab.Send(new ReplaceContent(_component.Body, _component.Variables, _repository.TypeNames(),
+            VariableRules.Validate(_component, _repository.TypeNames())));
         await tab.Send(new MarkAsSaved());
     }
 }

@@ -1,9 +1,10 @@
 // Application layer of the ST editor plug-in (written for this repo): opens a component as an editor tab by
-// asking the presenter manager for a new presenter with the component's text, variables and type names.
+// asking the presenter manager for a new presenter with the component's text, variables, type names and errors.
 using AgentModel.Contract;
 using StEditor.Application.BoundaryObjects;
 using StEditor.Application.BoundaryObjects.Exceptions;
 using StEditor.Application.Domain;
+using StEditor.Application.Messages;
 using StEditor.Application.Messages.PresenterManager;
 
 namespace StEditor.Application.ApplicationLayer;
@@ -15,17 +16,25 @@ public sealed class OpenComponentInEditorService(
 {
     public OpenDocumentResult ShowProgramBy(Guid componentUId)
         => new(Open(componentUId, Component.Program, (c, onAdded) => new AddNewProgramPresenter(c.UId, c.FilePath,
-            new ComponentContent(c.Body, c.Type), c.Name, null, c.Variables, repository.TypeNames(), [], c.Name, onAdded)));
+            new ComponentContent(c.Body, c.Type), c.Name, NameConflict(c), c.Variables, repository.TypeNames(),
+            VariableErrors(c), c.Name, onAdded)));
 
     public OpenDocumentResult ShowFunctionBy(Guid componentUId)
         => new(Open(componentUId, Component.Function, (c, onAdded) => new AddNewFunctionPresenter(c.UId, c.FilePath,
-            new FunctionContent(c.Body, c.Type, c.ReturnType ?? ""), c.Name, null, c.Variables, repository.TypeNames(), [],
-            c.Name, onAdded)));
+            new FunctionContent(c.Body, c.Type, c.ReturnType ?? ""), c.Name, NameConflict(c), c.Variables,
+            repository.TypeNames(), VariableErrors(c), c.Name, onAdded)));
 
     public OpenDocumentResult ShowFunctionBlockBy(Guid componentUId)
         => new(Open(componentUId, Component.FunctionBlock, (c, onAdded) => new AddNewFunctionBlockPresenter(c.UId,
-            c.FilePath, new ComponentContent(c.Body, c.Type), c.Name, null, c.Variables, repository.TypeNames(), [], c.Name,
-            onAdded)));
+            c.FilePath, new ComponentContent(c.Body, c.Type), c.Name, NameConflict(c), c.Variables, repository.TypeNames(),
+            VariableErrors(c), c.Name, onAdded)));
+
+    /// <summary>The tab opens with the errors the component already has, as Verify and the variable table
+    /// would report them.</summary>
+    private Error? NameConflict(Component component) => VerifyComponentOrchestrator.NameConflict(repository, component);
+
+    private IReadOnlyCollection<VariableError> VariableErrors(Component component)
+        => VariableRules.Validate(component, repository.TypeNames());
 
     /// <summary>Ends when the presenter manager reports the new presenter; a component that is missing or of
     /// another type fails with ComponentNotFoundException.</summary>

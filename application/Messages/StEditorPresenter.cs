@@ -14,7 +14,8 @@ public sealed record MarkAsSaved;
 public sealed record UpdateName(string NewName, string FileName);
 
 /// <summary>Replaces the tab's editor text and variable table (rollback shows the saved state again).</summary>
-public sealed record ReplaceContent(string Text, IImmutableList<VariableData> Variables, IImmutableList<string> TypeNames);
+public sealed record ReplaceContent(string Text, IImmutableList<VariableData> Variables, IImmutableList<string> TypeNames,
+    IReadOnlyCollection<VariableError> VariableErrors);
 
 /// <summary>Ask message; the answer is the tab's whole source text (string).</summary>
 public sealed record GetSourceCode;

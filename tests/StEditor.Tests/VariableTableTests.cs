@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using StEditor.Application;
+using StEditor.Application.Domain;
 using StEditor.Infrastructure.Adapters.Presenters;
 using StEditor.Infrastructure.Adapters.ViewModels;
 
@@ -57,6 +58,21 @@ public class VariableTableTests
         await EditEnded(table, added);
         await TestHost.Until(() => !added.HasErrors());
         Assert.Null(count[nameof(VariableViewModel.VariableName)]);
+    }
+
+    [AvaloniaFact]
+    public async Task A_program_that_declares_a_name_twice_opens_with_the_error_on_both_rows()
+    {
+        var host = new TestHost();
+        var file = Path.Combine(host.Folder, "Twice.st");
+        File.WriteAllText(file, "PROGRAM Twice\nVAR\n    a : INT;\n    a : BOOL;\nEND_VAR\nEND_PROGRAM\n");
+        host.Plugin.Repository.Import(Guid.NewGuid(), Component.Program, file);
+
+        var table = (await host.Open("Twice")).VariableEditorPresenter;
+
+        var rows = table.ViewModel.Variables.OfType<VariableViewModel>().ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.All(rows, row => Assert.NotNull(row[nameof(VariableViewModel.VariableName)]));
     }
 
     [AvaloniaFact]

@@ -320,12 +320,12 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
 
         /// <summary>
         /// Shows the saved state again (roll back): the editor text, whose change reaches the
-        /// language server like any edit, and the variable table.
+        /// language server like any edit, and the variable table with its errors.
         /// </summary>
         private void Handle(ReplaceContent c)
         {
             TextEditor.ViewModel.Editor.Text = c.Text;
-            VariableEditorPresenter.Initialize(UniqueId, c.Variables, c.TypeNames, []);
+            VariableEditorPresenter.Initialize(UniqueId, c.Variables, c.TypeNames, c.VariableErrors);
         }
 
         /// <summary>
