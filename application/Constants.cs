@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the plug-in names under which
+// Application layer of the ST editor plug-in: the plug-in names under which
 // the four message adapters and the document factories are addressed (each is the NSS of a Urn).
 namespace StEditor.Application;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): access to files and Avalonia
+// Application layer of the ST editor plug-in: access to files and Avalonia
 // resources; the result of LoadAvaloniaResource is the loaded object (e.g. a ResourceDictionary).
 namespace StEditor.Application;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the services behind the host's direct
+// Application layer of the ST editor plug-in: the services behind the host's direct
 // component commands (create, save, build, remove, reset, change file name); each answers the command's return channel.
 using AgentModel.Contract;
 using EditorModule.Messages;

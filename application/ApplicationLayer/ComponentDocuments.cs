@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): what the component command services share:
+// Application layer of the ST editor plug-in: what the component command services share:
 // a component's open tab and source, its document in the language server, and the base of the command sagas.
 using AgentModel.Contract;
 using AgentModel.Implementations.Saga;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the sagas behind the host's component commands
+// Application layer of the ST editor plug-in: the sagas behind the host's component commands
 // that the dispatcher confirms (import, verify, roll back, rename, sync name) and their factories.
 using AgentModel.Contract;
 using AgentModel.Implementations.Saga;

@@ -1,6 +1,6 @@
-// Application layer of the ST editor plug-in (written for this repo): the services and orchestrator
+// Application layer of the ST editor plug-in: the services and orchestrator
 // factories behind the host's component commands (create, open, save, build, verify, rename, ...).
-// Each service answers on the command's return channel; implementations come later.
+// Each service answers on the command's return channel.
 using AgentModel.Implementations.Saga;
 using EditorModule.MessageSystem;
 

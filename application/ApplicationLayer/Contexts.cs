@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): what the component
+// Application layer of the ST editor plug-in: what the component
 // orchestrators start from: the command's data, its return channel and the dispatcher's header.
 using EditorModule.MessageSystem;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): starts the language server with the
+// Application layer of the ST editor plug-in: starts the language server with the
 // editor's token types and hands its legend to the presenter manager (LanguageServerInitialized).
 using AgentModel.Contract;
 using LanguageServerProxy.Messages;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): opens a component as an editor tab by
+// Application layer of the ST editor plug-in: opens a component as an editor tab by
 // asking the presenter manager for a new presenter with the component's text, variables, type names and errors.
 using AgentModel.Contract;
 using StEditor.Application.BoundaryObjects;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the outcome of opening a
+// Application layer of the ST editor plug-in: the outcome of opening a
 // component in the editor; Match runs onSuccess with the opened document, or onError if opening failed.
 using StEditor.Application.BoundaryObjects;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): formats a component's source as the
+// Application layer of the ST editor plug-in: formats a component's source as the
 // language server gets it: one header line `<TYPE> <Name>`, then the declarations (if given), then the text.
 namespace StEditor.Application.ApplicationLayer;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the services behind the
+// Application layer of the ST editor plug-in: the services behind the
 // variable table and the online-variable services.
 using System.Collections.Immutable;
 using System.Threading.Channels;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the variable table's services. They
+// Application layer of the ST editor plug-in: the variable table's services. They
 // change the component's variables in the repository (the file is written on save) and answer the table.
 using System.Text.RegularExpressions;
 using FunctionalProgramming;

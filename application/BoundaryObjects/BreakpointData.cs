@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): a breakpoint as the editor and
+// Application layer of the ST editor plug-in: a breakpoint as the editor and
 // the debugger exchange it (line number as in the editor, zero-based offset in the line).
 namespace StEditor.Application.BoundaryObjects;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): one diagnostic of a document,
+// Application layer of the ST editor plug-in: one diagnostic of a document,
 // zero-based positions as the language server gives them.
 namespace StEditor.Application.BoundaryObjects;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): what opening a component in
+// Application layer of the ST editor plug-in: what opening a component in
 // the editor yields: its source, its file name and the presenter (the tab's agent) that shows it.
 using AgentModel.Contract;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): a declared variable as the
+// Application layer of the ST editor plug-in: a declared variable as the
 // variable table shows it (scope and property as their ST keywords, e.g. VAR_INPUT, RETAIN).
 namespace StEditor.Application.BoundaryObjects;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): a validation error of a
+// Application layer of the ST editor plug-in: a validation error of a
 // variable declaration. PropertyNames names the table cells it marks (VariableName, VariableScope,
 // VariableTypeName, VariableProperty, DefaultValue); the Option fields select the rows it applies to
 // (None matches every row).

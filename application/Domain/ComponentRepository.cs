@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the project's components (POUs),
+// Application layer of the ST editor plug-in: the project's components (POUs),
 // read from <project>/POU/*.st at start and written back in the same format (header, VAR blocks, body, END_<TYPE>).
 using System.Collections.Immutable;
 using System.Text;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): messages between the
+// Application layer of the ST editor plug-in: messages between the
 // application services and the infrastructure agents (diagnostics, validation, online values,
 // online mode) and the name error shown under a component's name.
 using AgentModel.Contract;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): answers of the online-variable
+// Application layer of the ST editor plug-in: answers of the online-variable
 // proxy to a tab about a variable's prepared (forced or written) value.
 namespace StEditor.Application.Messages.OnlineVariablesMessage;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): messages the presenter
+// Application layer of the ST editor plug-in: messages the presenter
 // manager handles (open, look up and remove tabs; online mode for all tabs).
 using System.Collections.Immutable;
 using AgentModel.Contract;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the print messages' namespace,
+// Application layer of the ST editor plug-in: the print messages' namespace,
 // imported by the infrastructure but holding nothing it uses yet.
 namespace StEditor.Application.Messages.Print;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): messages the application
+// Application layer of the ST editor plug-in: messages the application
 // services send to one editor tab (save state, name, breakpoints, debugger marker, online values).
 using System.Collections.Immutable;
 using EditorModule.Messages.OnlineMode;

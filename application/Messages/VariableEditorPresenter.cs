@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): requests of the variable table
+// Application layer of the ST editor plug-in: requests of the variable table
 // to the variable services (each carries the table's agent to answer to) and the answers it gets.
 using AgentModel.Contract;
 using StEditor.Application.BoundaryObjects;

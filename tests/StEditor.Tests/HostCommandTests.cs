@@ -92,12 +92,12 @@ public class HostCommandTests
         await Rename("ADD");
         Assert.Contains("'ADD'", Assert.IsType<FailedResult>(await Verify()).Message);
         Assert.Equal("Another component is already named 'ADD'.", tab.ViewModel.NameError?.ErrorMessage);
-        await Wait.Until(() => host.Events.Of<ComponentErrorDetectedEvent>().Any(e => e.ComponentUId == tab.UniqueId));
+        await TestHost.Until(() => host.Events.Of<ComponentErrorDetectedEvent>().Any(e => e.ComponentUId == tab.UniqueId));
 
         await Rename("Main");
         Assert.IsType<SuccessfulResult>(await Verify());
         Assert.Null(tab.ViewModel.NameError);
-        await Wait.Until(() => host.Events.Of<ComponentErrorFixedEvent>().Any(e => e.ComponentUId == tab.UniqueId));
+        await TestHost.Until(() => host.Events.Of<ComponentErrorFixedEvent>().Any(e => e.ComponentUId == tab.UniqueId));
     }
 
     [AvaloniaFact]

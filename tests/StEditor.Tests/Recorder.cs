@@ -23,17 +23,3 @@ internal sealed class Recorder<T> : IAgent<T>, IEventHandler
 
     public IEnumerable<TItem> Of<TItem>() => Messages.OfType<TItem>();
 }
-
-internal static class Wait
-{
-    /// <summary>Polls until the condition holds (agents handle messages on their own threads).</summary>
-    public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException();
-            await Task.Delay(10);
-        }
-    }
-}

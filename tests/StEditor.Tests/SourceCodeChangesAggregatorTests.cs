@@ -30,10 +30,10 @@ public class SourceCodeChangesAggregatorTests
                                                          new Recorder<Exception>(), delay, 300);
 
         await aggregator.Send(SourceCodeChanged.AsChanged(1, 1, 0, 0, "a"));
-        await Wait.Until(() => delay.Waiting == 1);
+        await TestHost.Until(() => delay.Waiting == 1);
         await aggregator.Send(SourceCodeChanged.AsChanged(1, 1, 1, 1, "b"));
         delay.Steps.Release(3);
-        await Wait.Until(() => batches.Count == 1);
+        await TestHost.Until(() => batches.Count == 1);
 
         Assert.Equal(["a", "b"], batches[0].Changes.Select(c => c.NewText));
         aggregator.Stop();
@@ -48,10 +48,10 @@ public class SourceCodeChangesAggregatorTests
                                                          new Recorder<Exception>(), delay, 1000);
 
         await aggregator.Send(SourceCodeChanged.AsChanged(1, 1, 0, 0, "a"));
-        await Wait.Until(() => delay.Waiting == 1);
+        await TestHost.Until(() => delay.Waiting == 1);
         await aggregator.Send(SourceCodeChanged.AsReset(1, 1));
         delay.Steps.Release(1);
-        await Wait.Until(() => batches.Count == 1);
+        await TestHost.Until(() => batches.Count == 1);
 
         Assert.Equal(2, batches[0].Changes.Count());
         Assert.True(batches[0].Changes.Last().ShouldReset);

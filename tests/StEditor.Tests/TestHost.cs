@@ -98,14 +98,15 @@ internal sealed class TestHost
         return window;
     }
 
-    /// <summary>Lets the UI thread run the agents' queued work until the condition holds.</summary>
+    /// <summary>Polls until the condition holds (agents handle messages on their own threads); on the UI thread it
+    /// also runs the work they queued there.</summary>
     public static async Task Until(Func<bool> condition, int timeoutMs = 5000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
         while (!condition())
         {
             if (DateTime.UtcNow > deadline) throw new TimeoutException();
-            Dispatcher.UIThread.RunJobs();
+            if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
             await Task.Delay(10);
         }
     }

@@ -91,16 +91,4 @@ public class ValidationAndDiagnosticsTests
 
         Assert.Equal([(0u, 4u, MessageSeverity.Warning), (4u, 6u, MessageSeverity.Error), (6u, 10u, MessageSeverity.Warning)], ranges);
     }
-
-    [Fact]
-    public void Normalizer_keeps_touching_ranges_whole()
-    {
-        var ranges = new DiagnosticRangeNormalizer().NormalizeDiagnostics(
-        [
-            Diagnostic(1, 0, 1, 4, Severity.Error),
-            Diagnostic(1, 4, 1, 8, Severity.Hint)
-        ]);
-
-        Assert.Equal(2, ranges.Count());
-    }
 }

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the project's breakpoints (per component, in
+// Application layer of the ST editor plug-in: the project's breakpoints (per component, in
 // editor lines) and the services that add, remove, keep up to date, remove all and report them; online they are set on the device.
 using System.Collections.Immutable;
 using AgentModel.Contract;

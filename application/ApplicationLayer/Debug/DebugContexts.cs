@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): what the breakpoint, debugger
+// Application layer of the ST editor plug-in: what the breakpoint, debugger
 // and online-mode orchestrators start from, and the messages that configure a new breakpoint.
 using System.Collections.Immutable;
 using EditorModule.MessageSystem;

@@ -1,5 +1,5 @@
-// Application layer of the ST editor plug-in (written for this repo): the services and orchestrator
-// factories for breakpoints, the debugger location and online mode; implementations come later.
+// Application layer of the ST editor plug-in: the services and orchestrator
+// factories for breakpoints, the debugger location and online mode.
 using AgentModel.Implementations.Saga;
 using EditorModule.MessageSystem;
 using EditorModule.Messages.OnlineMode.Values;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): what the debug and online-mode
+// Application layer of the ST editor plug-in: what the debug and online-mode
 // services share: an orchestrator made of one piece of work, the lookup of a component's tab, and the answer to a host command.
 using AgentModel.Contract;
 using AgentModel.Implementations.Saga;

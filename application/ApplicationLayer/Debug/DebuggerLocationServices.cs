@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the debugger's current location (one at a time):
+// Application layer of the ST editor plug-in: the debugger's current location (one at a time):
 // shown as a marker in the tab of its component, removed, and scrolled to on the host's request.
 using AgentModel.Contract;
 using AgentModel.Implementations.Saga;

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): online mode: connecting to the device (its programs'
+// Application layer of the ST editor plug-in: online mode: connecting to the device (its programs'
 // variables, the stored breakpoints), switching every tab online or offline, the host's candidate breakpoint lines, and reading values.
 using System.Collections.Immutable;
 using AgentModel.Contract;

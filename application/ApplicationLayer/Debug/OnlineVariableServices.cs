@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): hands the device's live values and its answers
+// Application layer of the ST editor plug-in: hands the device's live values and its answers
 // about prepared values to the tab of the variable's component; the change / verify services have no members yet.
 using System.Collections.Immutable;
 using AgentModel.Contract;

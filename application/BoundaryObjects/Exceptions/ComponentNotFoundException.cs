@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): raised when a command names a
+// Application layer of the ST editor plug-in: raised when a command names a
 // component the project does not hold.
 namespace StEditor.Application.BoundaryObjects.Exceptions;
 

@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): the domain's variable scopes
+// Application layer of the ST editor plug-in: the domain's variable scopes
 // and properties, and a stored variable; GetInputValue gives the ST keyword the table shows.
 namespace StEditor.Application.Domain.ProgramCode;
 

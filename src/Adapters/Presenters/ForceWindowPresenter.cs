@@ -1,4 +1,4 @@
-// Presenter of the force window (written for this repo; src/ named it but had no file): holds the window's
+// Presenter of the force window: holds the window's
 // view model, hands a prepared or write-now value back to the OnlineVariablesPresenter and lets it close the view.
 using CommunityToolkit.Mvvm.Input;
 using StEditor.Infrastructure.Adapters.ViewModels;

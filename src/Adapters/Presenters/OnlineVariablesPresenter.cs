@@ -1,4 +1,4 @@
-// Presenter of the online-variable table (written for this repo; src/ named it but had no file): fills the tree
+// Presenter of the online-variable table: fills the tree
 // with the device's live values, opens the force window and sends prepared / written / unforced values to the proxy.
 using System.Collections;
 using System.Collections.Immutable;

@@ -34,8 +34,8 @@ namespace StEditor.Infrastructure.Adapters.Presenters
 	internal sealed class VariableEditorPresenter : ObservableObject, IAgent
 	{
 		/// <summary>
-		/// Hash of the view model taken at the last MarkAsSaved; it stays 0 until then, so
-		/// IsModified compares against 0 before the first save.
+		/// Hash of the view model taken when the table is initialised and at each MarkAsSaved;
+		/// IsModified compares against it.
 		/// </summary>
 		private int _initModification;
 

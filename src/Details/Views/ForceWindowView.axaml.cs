@@ -1,4 +1,4 @@
-// Code-behind of the force window (written for this repo; src/ named it but had no file).
+// Code-behind of the force window.
 using Avalonia.Controls;
 
 namespace StEditor.Infrastructure.Details.Views;

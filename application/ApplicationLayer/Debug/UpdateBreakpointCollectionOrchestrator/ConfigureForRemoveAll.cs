@@ -1,4 +1,4 @@
-// Application layer of the ST editor plug-in (written for this repo): configures the breakpoint
+// Application layer of the ST editor plug-in: configures the breakpoint
 // collection orchestrator to remove every breakpoint, answering on the given return channel.
 using EditorModule.MessageSystem;
 
