@@ -104,20 +104,19 @@ public sealed class VerifyComponentOrchestrator : ComponentCommandSaga
     {
         var component = _repository.Get(_componentUId);
         var conflict = NameConflict(_repository, component);
-        var clash = conflict is not null;
-        Option<Error> error = clash ? Some(conflict!) : None;
+        Option<Error> error = conflict is null ? None : Some(conflict);
         if (await _documents.TabOf(_componentUId) is { } tab)
         {
             await tab.Send(new UpdateNameIntersectionError(error));
         }
 
         var pluginUrn = ComponentDocuments.PluginUrnOf(component.Type);
-        await _componentValidationThrottle.Send(clash
+        await _componentValidationThrottle.Send(conflict is not null
             ? new ComponentErrorDetectedEvent { SenderPluginUrn = pluginUrn, ComponentUId = _componentUId }
             : new ComponentErrorFixedEvent { SenderPluginUrn = pluginUrn, ComponentUId = _componentUId });
-        if (clash)
+        if (conflict is not null)
         {
-            _problems.Add(conflict!.ErrorMessage);
+            _problems.Add(conflict.ErrorMessage);
         }
     }
 
@@ -172,9 +171,10 @@ public sealed class RollbackComponentOrchestrator : ComponentCommandSaga
             return;
         }
 
+        var typeNames = _repository.TypeNames();
         await tab.Send(new UpdateName(_component!.Name, _component.FilePath));
-        await tab.Send(new ReplaceContent(_component.Body, _component.Variables, _repository.TypeNames(),
-            VariableRules.Validate(_component, _repository.TypeNames())));
+        await tab.Send(new ReplaceContent(_component.Body, _component.Variables, typeNames,
+            VariableRules.Validate(_component, typeNames)));
         await tab.Send(new MarkAsSaved());
     }
 }
