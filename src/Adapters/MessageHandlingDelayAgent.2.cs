@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using AgentModel.Contract;
@@ -83,12 +84,12 @@ internal sealed class MessageHandlingDelayAgent<TMessage> : IAgent<TMessage>
         while (_times > 0)
         {
             await _delayService.Delay(TimeStep);
-            _times--;
+            Interlocked.Decrement(ref _times);
         }
     }
 
     private void SetDelayValue(int valueInMs)
     {
-        _times = valueInMs / TimeStep;
+        Interlocked.Exchange(ref _times, valueInMs / TimeStep);
     }
 }

@@ -81,12 +81,12 @@ internal sealed class MessageHandlingDelayAgent<TMessage> : IAgent<TMessage>
         while (_times > 0)
         {
             await _delayService.Delay(TimeStep);
-            _times--;
+            Interlocked.Decrement(ref _times);
         }
     }
 
     /// <summary>
     /// Uses integer division: 1000 ms gives 10 steps, and 250 ms gives 2 steps, which is 200 ms.
     /// </summary>
-    private void SetDelayValue(int valueInMs) => _times = valueInMs / TimeStep;
+    private void SetDelayValue(int valueInMs) => Interlocked.Exchange(ref _times, valueInMs / TimeStep);
 }

@@ -105,7 +105,7 @@ internal sealed class SourceCodeChangesAggregator : IAgent<SourceCodeChanged>
         while (_times > 0)
         {
             await _delayService.Delay(TimeStep);
-            _times--;
+            Interlocked.Decrement(ref _times);
         }
     }
 

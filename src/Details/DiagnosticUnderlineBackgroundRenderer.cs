@@ -55,7 +55,7 @@ internal sealed class DiagnosticUnderlineBackgroundRenderer(DiagnosticRangeNorma
         foreach (VisualLine visualLine in textView.VisualLines)
         {
             var lineNumber = visualLine.FirstDocumentLine.LineNumber;
-            var documentLength = visualLine.LastDocumentLine.Length;
+            var documentLength = visualLine.FirstDocumentLine.Length;
 
             // Keeps the ranges whose StartLine to EndLine span includes this line; the line number
             // is compared as unsigned.

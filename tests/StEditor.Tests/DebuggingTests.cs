@@ -60,7 +60,7 @@ public class DebuggingTests
     }
 
     [AvaloniaFact]
-    public async Task A_breakpoint_state_change_redraws_the_margin()
+    public async Task A_breakpoint_state_change_or_removal_redraws_the_margin()
     {
         var host = new TestHost();
         var tab = await host.Open("Main");
@@ -73,6 +73,9 @@ public class DebuggingTests
 
         tab.TextEditor.BreakpointMarginViewModel.Breakpoints.Single().State = BreakpointDisplayState.Blocked;
 
+        Assert.False(textView.IsMeasureValid);
+        await TestHost.Until(() => textView.IsMeasureValid);
+        await tab.TextEditor.RemoveBreakpointCommand.ExecuteAsync(2);
         Assert.False(textView.IsMeasureValid);
     }
 
@@ -113,10 +116,11 @@ public class DebuggingTests
         await tab.Send(new SetBreakpoints(FList.CreateRange(
             new BreakpointData(1, 0, BreakpointDisplayState.Enabled, uid, "Main.st"),
             new BreakpointData(4, 4, BreakpointDisplayState.Disabled, uid, "Main.st"),
+            new BreakpointData(6, 99, BreakpointDisplayState.Enabled, uid, "Main.st"), // past "IF counter >= limit THEN"
             new BreakpointData(9, 0, BreakpointDisplayState.Blocked, uid, "Main.st"))));
 
         await TestHost.Until(() => Shown(tab).Any(b => b.Item3 == BreakpointDisplayState.Blocked));
-        Assert.Equal([(4, 5, BreakpointDisplayState.Disabled), (9, 1, BreakpointDisplayState.Blocked)], Shown(tab));
+        Assert.Equal([(4, 5, BreakpointDisplayState.Disabled), (6, 25, BreakpointDisplayState.Enabled), (9, 1, BreakpointDisplayState.Blocked)], Shown(tab));
     }
 
     [AvaloniaFact]

@@ -1,4 +1,9 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AvaloniaEdit;
+using StEditor.Infrastructure.Adapters.Margins;
 using StEditor.Application;
 using StEditor.Infrastructure.Adapters.Presenters;
 
@@ -17,6 +22,17 @@ public class TabTests
         Assert.StartsWith("(* Counts up to the limit", tab.TextEditor.ViewModel.Editor.Text);
         Assert.Equal(4, tab.VariableEditorPresenter.ViewModel.Variables.Count - 1);
         Assert.False(tab.IsModified());
+
+        // The line numbers stand level with their lines: the first one's top is the first line's top.
+        var window = TestHost.Show(tab);
+        Dispatcher.UIThread.RunJobs();
+        var margin = window.GetVisualDescendants().OfType<TextEditor>().First().TextArea.LeftMargins.OfType<CustomLineNumberMargin>().Single();
+        var drawn = new DrawingGroup();
+        using (var context = drawn.Open())
+        {
+            margin.Render(context);
+        }
+        Assert.InRange(drawn.GetBounds().Top, 0, margin.TextView.DefaultLineHeight / 4);
     }
 
     [AvaloniaFact]

@@ -205,8 +205,8 @@ namespace StEditor.Infrastructure.Adapters.Margins
         /// <summary>
         /// Keeps PropertyChanged subscriptions in step with the list: OnLoaded covers the
         /// breakpoints present at load, and this handler subscribes later additions and
-        /// unsubscribes removals. A reset only redraws the whole view, and replace or move actions
-        /// are ignored.
+        /// unsubscribes removals. Additions, removals and a reset redraw the whole view, so
+        /// breakpoints changed by code show at once; replace or move actions are ignored.
         /// </summary>
         private void OnBreakpointCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -214,10 +214,12 @@ namespace StEditor.Infrastructure.Adapters.Margins
             {
                 case NotifyCollectionChangedAction.Add:
                     e.NewItems?.Cast<BreakpointViewModel>().ForEach(item => item.PropertyChanged += OnBreakpointPropertyChanged);
+                    TextView.Redraw();
                     break;
 
                 case NotifyCollectionChangedAction.Remove:
                     e.OldItems?.Cast<BreakpointViewModel>().ForEach(item => item.PropertyChanged -= OnBreakpointPropertyChanged);
+                    TextView.Redraw();
                     break;
 
                 case NotifyCollectionChangedAction.Reset:

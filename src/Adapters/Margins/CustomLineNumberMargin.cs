@@ -39,9 +39,9 @@ public class CustomLineNumberMargin : LineNumberMargin
                 CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                 Typeface, EmSize, Brushes.Gray);
 
-            // Y is taken at the middle of the first wrapped row in document space, and
-            // VerticalOffset is subtracted to reach view coordinates.
-            var y = line.GetTextLineVisualYPosition(line.TextLines[0], VisualYPosition.TextMiddle);
+            // Y is taken at the top of the first wrapped row's text in document space, where the
+            // number's own top goes, and VerticalOffset is subtracted to reach view coordinates.
+            var y = line.GetTextLineVisualYPosition(line.TextLines[0], VisualYPosition.TextTop);
 
             drawingContext.DrawText(text, new Point((size.Width - text.Width) / 2, y - textView.VerticalOffset));
         }

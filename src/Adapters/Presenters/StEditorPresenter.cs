@@ -446,12 +446,13 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
 
         /// <summary>
         /// The answer is posted to Self rather than shown from the callback, so the UI work runs on
-        /// the agent's synchronization context. The editor version is read when the callback runs,
-        /// not when the request is built. Failures complete without doing anything, so an
-        /// unanswered request simply shows no list.
+        /// the agent's synchronization context. The editor version is read when the request is
+        /// built, so an answer that arrives after further typing is seen as stale. Failures
+        /// complete without doing anything, so an unanswered request simply shows no list.
         /// </summary>
         private CompletionListRequest CreateRequestCompletionList(uint offsetInLine, uint lineNumber, char lastCharacterBeforeCaret)
         {
+            var version = TextEditor.ViewModel.Editor.Version;
             var request = new CompletionListRequest
             {
                 Offset = offsetInLine,
@@ -461,7 +462,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
                 OnSuccess = (CompletionListResponse response) => Self.Send(
                     new CompletionReceived(response.CompletionList,
                                            (int) lineNumber, 
-                                           TextEditor.ViewModel.Editor.Version))
+                                           version))
             };
             request.OnFailureV2 = () => Task.CompletedTask;
             return request;

@@ -460,7 +460,7 @@ internal class TextEditorPresenter : ObservableObject
     /// <summary>
     /// If the position computed from (line, column) lies at or after the line start, the method
     /// chooses among three cases. A column up to TotalLength + 1 anchors there, unless the line is
-    /// blank, which takes the null branch. A larger column anchors at offset line.TotalLength. An
+    /// blank, which takes the null branch. A larger column anchors at the line's end. An
     /// earlier position anchors at the line start. SurviveDeletion keeps the anchor alive when text
     /// around it is removed.
     /// </summary>
@@ -478,7 +478,7 @@ internal class TextEditorPresenter : ObservableObject
                                                 : ViewModel.Editor.CreateAnchor(ViewModel.Editor
                                                                                          .GetOffset(lineNumber,
                                                                                              column))
-                                         : ViewModel.Editor.CreateAnchor(line.TotalLength);
+                                         : ViewModel.Editor.CreateAnchor(line.EndOffset);
                           }
 
                           return ViewModel.Editor.CreateAnchor(line.Offset);

@@ -132,7 +132,8 @@ public sealed class CopyPasteTextBehavior : Behavior<TextEditor>
 
         // The whole-line flag is computed once and passed to both SetToClipboard and
         // CutCopiedTextFrom, so what is removed matches what was copied; the clipboard is written
-        // before any text is removed.
+        // before any text is removed, and the update is ended only if it began, so a failed
+        // clipboard write reaches HandleException as it is.
         associatedObject.TextArea.AsOption()
             .Tap(async textArea => await Some(e.Handled = true)
                 .Bind(_ => GetTextToCopyFrom(textArea))
@@ -142,7 +143,7 @@ public sealed class CopyPasteTextBehavior : Behavior<TextEditor>
                             .Tap(_ => { textArea.Document.BeginUpdate(); })
                             .Tap(isWholeLineCopied => { CutCopiedTextFrom(textArea, isWholeLineCopied); })
                             .Tap(_ => { textArea.Caret.BringCaretToView(); }))
-                        .Finally(() => { textArea.Document.EndUpdate(); })
+                        .Finally(() => { if (textArea.Document.IsInUpdate) { textArea.Document.EndUpdate(); } })
                         .MatchError(HandleException)));
     }
 
@@ -284,8 +285,9 @@ public sealed class CopyPasteTextBehavior : Behavior<TextEditor>
             {
                 textToPaste += TextUtilities.GetNewLineFromDocument(textArea.Document, textArea.Caret.Line);
             })
-            .MatchAll(_ => Some(textArea.Document.GetLineByNumber(textArea.Caret.Line).Offset)
+            .MatchAll(_ => Some()
                 .Tap(_ => { ReplaceSelectedTextBy(string.Empty, textArea); })
+                .Map(_ => textArea.Document.GetLineByNumber(textArea.Caret.Line).Offset)
                 .Tap(insertOffset =>
                 {
                     // Insert the paste text at the line start; the caret will then be on the start of the first pasted line
