@@ -727,7 +727,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
 
         /// <summary>
         /// Carries the translated-later completion items together with the request's line and the
-        /// editor version read when the server answered.
+        /// editor version read when the request was built.
         /// </summary>
         protected sealed class CompletionReceived
         {
