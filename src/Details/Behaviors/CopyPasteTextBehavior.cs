@@ -132,18 +132,18 @@ public sealed class CopyPasteTextBehavior : Behavior<TextEditor>
 
         // The whole-line flag is computed once and passed to both SetToClipboard and
         // CutCopiedTextFrom, so what is removed matches what was copied; the clipboard is written
-        // before any text is removed, and the update is ended only if it began, so a failed
-        // clipboard write reaches HandleException as it is.
+        // before any text is removed. As in paste, the update begins before the clipboard is
+        // touched, so the finally block always ends an update that began.
         associatedObject.TextArea.AsOption()
             .Tap(async textArea => await Some(e.Handled = true)
                 .Bind(_ => GetTextToCopyFrom(textArea))
                 .Tap(async textToCopy =>
                     await TryCatch(async () => await Some(IsWholeLineCopied(textArea))
-                            .Tap(async isWholeLineCopied => await SetToClipboard(textToCopy, isWholeLineCopied))
                             .Tap(_ => { textArea.Document.BeginUpdate(); })
+                            .Tap(async isWholeLineCopied => await SetToClipboard(textToCopy, isWholeLineCopied))
                             .Tap(isWholeLineCopied => { CutCopiedTextFrom(textArea, isWholeLineCopied); })
                             .Tap(_ => { textArea.Caret.BringCaretToView(); }))
-                        .Finally(() => { if (textArea.Document.IsInUpdate) { textArea.Document.EndUpdate(); } })
+                        .Finally(() => { textArea.Document.EndUpdate(); })
                         .MatchError(HandleException)));
     }
 
