@@ -1,5 +1,6 @@
 // Application layer of the ST editor plug-in: opens a component as an editor tab by
 // asking the presenter manager for a new presenter with the component's text, variables, type names and errors.
+using System.Collections.Immutable;
 using AgentModel.Contract;
 using StEditor.Application.BoundaryObjects;
 using StEditor.Application.BoundaryObjects.Exceptions;
@@ -15,31 +16,28 @@ public sealed class OpenComponentInEditorService(
     IParseSourceCodeService parseSourceCodeService) : IOpenComponentInEditorService
 {
     public OpenDocumentResult ShowProgramBy(Guid componentUId)
-        => new(Open(componentUId, Component.Program, (c, onAdded) => new AddNewProgramPresenter(c.UId, c.FilePath,
-            new ComponentContent(c.Body, c.Type), c.Name, NameConflict(c), c.Variables, repository.TypeNames(),
-            VariableErrors(c), c.Name, onAdded)));
+        => new(Open(componentUId, Component.Program, (c, typeNames, onAdded) => new AddNewProgramPresenter(c.UId,
+            c.FilePath, new ComponentContent(c.Body, c.Type), c.Name, NameConflict(c), c.Variables, typeNames,
+            VariableRules.Validate(c, typeNames), c.Name, onAdded)));
 
     public OpenDocumentResult ShowFunctionBy(Guid componentUId)
-        => new(Open(componentUId, Component.Function, (c, onAdded) => new AddNewFunctionPresenter(c.UId, c.FilePath,
-            new FunctionContent(c.Body, c.Type, c.ReturnType ?? ""), c.Name, NameConflict(c), c.Variables,
-            repository.TypeNames(), VariableErrors(c), c.Name, onAdded)));
+        => new(Open(componentUId, Component.Function, (c, typeNames, onAdded) => new AddNewFunctionPresenter(c.UId,
+            c.FilePath, new FunctionContent(c.Body, c.Type, c.ReturnType ?? ""), c.Name, NameConflict(c), c.Variables,
+            typeNames, VariableRules.Validate(c, typeNames), c.Name, onAdded)));
 
     public OpenDocumentResult ShowFunctionBlockBy(Guid componentUId)
-        => new(Open(componentUId, Component.FunctionBlock, (c, onAdded) => new AddNewFunctionBlockPresenter(c.UId,
-            c.FilePath, new ComponentContent(c.Body, c.Type), c.Name, NameConflict(c), c.Variables, repository.TypeNames(),
-            VariableErrors(c), c.Name, onAdded)));
+        => new(Open(componentUId, Component.FunctionBlock, (c, typeNames, onAdded) =>
+            new AddNewFunctionBlockPresenter(c.UId, c.FilePath, new ComponentContent(c.Body, c.Type), c.Name, NameConflict(c), c.Variables, typeNames,
+            VariableRules.Validate(c, typeNames), c.Name, onAdded)));
 
     /// <summary>The tab opens with the errors the component already has, as Verify and the variable table
-    /// would report them.</summary>
+    /// (VariableRules.Validate, against the same type names the table gets) would report them.</summary>
     private Error? NameConflict(Component component) => VerifyComponentOrchestrator.NameConflict(repository, component);
-
-    private IReadOnlyCollection<VariableError> VariableErrors(Component component)
-        => VariableRules.Validate(component, repository.TypeNames());
 
     /// <summary>Ends when the presenter manager reports the new presenter; a component that is missing or of
     /// another type fails with ComponentNotFoundException.</summary>
     private async Task<OpenedDocumentData> Open(Guid componentUId, string type,
-        Func<Component, Func<PresenterAdded, Task>, object> addPresenter)
+        Func<Component, IImmutableList<string>, Func<PresenterAdded, Task>, object> addPresenter)
     {
         var component = repository.Get(componentUId);
         if (component.Type != type)
@@ -48,7 +46,7 @@ public sealed class OpenComponentInEditorService(
         }
 
         var added = new TaskCompletionSource<PresenterAdded>(TaskCreationOptions.RunContinuationsAsynchronously);
-        await presenterManager.Send(addPresenter(component, presenter =>
+        await presenterManager.Send(addPresenter(component, repository.TypeNames(), presenter =>
         {
             added.SetResult(presenter);
             return Task.CompletedTask;
