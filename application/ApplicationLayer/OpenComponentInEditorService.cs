@@ -27,8 +27,8 @@ public sealed class OpenComponentInEditorService(
 
     public OpenDocumentResult ShowFunctionBlockBy(Guid componentUId)
         => new(Open(componentUId, Component.FunctionBlock, (c, typeNames, onAdded) =>
-            new AddNewFunctionBlockPresenter(c.UId, c.FilePath, new ComponentContent(c.Body, c.Type), c.Name, NameConflict(c), c.Variables, typeNames,
-            VariableRules.Validate(c, typeNames), c.Name, onAdded)));
+            new AddNewFunctionBlockPresenter(c.UId, c.FilePath, new ComponentContent(c.Body, c.Type), c.Name,
+                NameConflict(c), c.Variables, typeNames, VariableRules.Validate(c, typeNames), c.Name, onAdded)));
 
     /// <summary>The tab opens with the errors the component already has, as Verify and the variable table
     /// (VariableRules.Validate, against the same type names the table gets) would report them.</summary>
