@@ -40,7 +40,7 @@ internal class ProgramMessageAdapter : MessageConsumer
     private readonly IRemoveComponentService _removeProgramService;
     private readonly IAgent<ILanguageServerMessage> _lspDispatcher;
     private readonly IAgent _presenterManager;
-    private readonly IOpenFromFileService _openFromFromFileService;
+    private readonly IOpenFromFileService _openFromFileService;
     private readonly IEnableOnlineModeService _enableOnlineModeService;
     private readonly ICodeHighlightBrushes _codeHighlightBrushes;
 
@@ -58,7 +58,7 @@ internal class ProgramMessageAdapter : MessageConsumer
         IBuildComponentService buildComponentService,
         IAgent<ILanguageServerMessage> lspDispatcher,
         IAgent presenterManager,
-        IOpenFromFileService openFromFromFileService,
+        IOpenFromFileService openFromFileService,
         IEnableOnlineModeService enableOnlineModeService,
         ICodeHighlightBrushes codeHighlightBrushes,
         IUpdateOnlineVariableService updateOnlineVariableService
@@ -73,7 +73,7 @@ internal class ProgramMessageAdapter : MessageConsumer
         _buildComponentService = buildComponentService;
         _lspDispatcher = lspDispatcher;
         _presenterManager = presenterManager;
-        _openFromFromFileService = openFromFromFileService;
+        _openFromFileService = openFromFileService;
         _enableOnlineModeService = enableOnlineModeService;
         _codeHighlightBrushes = codeHighlightBrushes;
         _updateOnlineVariableService = updateOnlineVariableService;
@@ -146,7 +146,7 @@ internal class ProgramMessageAdapter : MessageConsumer
 
     private Task Handle(OpenComponentFromFileCommand c)
     {
-        return _openFromFromFileService.Handle(new DeserializeProgram(c.Header, c.FileNames, c.ComponentUId));
+        return _openFromFileService.Handle(new DeserializeProgram(c.Header, c.FileNames, c.ComponentUId));
     }
 
     private Task Handle(RollbackComponentChangesCommand c)

@@ -56,7 +56,7 @@ internal class ProgramMessageAdapter : MessageConsumer {
     private readonly IRollbackComponentOrchestratorFactory _rollbackComponentCodeChangesFactory;
     private readonly IRemoveComponentService _removeProgramService;
     private readonly IEnableOnlineModeOrchestratorFactory _enableOnlineModeOrchestratorFactory;
-    private readonly IOpenFromFileServiceOrchestratorFactory _openFromFromFileService;
+    private readonly IOpenFromFileServiceOrchestratorFactory _openFromFileService;
     private readonly ICodeHighlightBrushesSelector _codeHighlightBrushesSelector;
     private readonly ISyncComponentNameOrchestratorFactory _syncComponentNameOrchestratorFactory;
     private readonly IChangeFileNameService _changeFileNameService;
@@ -82,7 +82,7 @@ internal class ProgramMessageAdapter : MessageConsumer {
         IRollbackComponentOrchestratorFactory rollbackComponentCodeChangesService,
         IRenameComponentOrchestratorFactory renameComponentOrchestratorFactory,
         IBuildComponentService buildComponentService, 
-        IOpenFromFileServiceOrchestratorFactory openFromFromFileService,
+        IOpenFromFileServiceOrchestratorFactory openFromFileService,
         ICodeHighlightBrushesSelector codeHighlightBrushesSelector,
         IUpdateOnlineVariableService updateOnlineVariableService,
         ISyncComponentNameOrchestratorFactory syncComponentNameOrchestratorFactory,
@@ -105,7 +105,7 @@ internal class ProgramMessageAdapter : MessageConsumer {
         _rollbackComponentCodeChangesFactory = rollbackComponentCodeChangesService;
         _renameComponentOrchestratorFactory = renameComponentOrchestratorFactory;
         _buildComponentService = buildComponentService;
-        _openFromFromFileService = openFromFromFileService;
+        _openFromFileService = openFromFileService;
         _enableOnlineModeOrchestratorFactory = enableOnlineModeOrchestratorFactory;
         _codeHighlightBrushesSelector = codeHighlightBrushesSelector;
         _updateOnlineVariableService = updateOnlineVariableService;
@@ -231,7 +231,7 @@ internal class ProgramMessageAdapter : MessageConsumer {
     /// message.
     /// </summary>
     private Func<CompletionHeader, Task> Handle(OpenComponentFromFileCommand c) =>
-        header => _openFromFromFileService
+        header => _openFromFileService
             .CreateForProgram(new OpenComponentContext(c.ComponentUId, c.FileNames, 
             c.Header.ReturnChannel, header))
             .Start();
