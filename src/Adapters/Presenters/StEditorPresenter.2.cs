@@ -183,7 +183,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters
                             GetCharacterBy(lastChange.EndLine, lastChange.EndOffset, GetSourceCode())),
                         lastChange =>
                         (from _ in Some(Unit.Default)
-                            where IsShouldRequestAutoComplete(lastChange.NewText, lastChange.EndLine, lastChange.EndOffset)
+                            where ShouldRequestAutoComplete(lastChange.NewText, lastChange.EndLine, lastChange.EndOffset)
                             select _)
                             .Tap(_ => RequestAutoCompletion(lastChange.EndOffset, lastChange.EndLine, lastChange.NewText.Last())))
                     .MatchAll(() => IsInsertionInProgress = false);
@@ -245,7 +245,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters
             Title = newTitle;
         }
 
-        private Boolean IsShouldRequestAutoComplete(String lastInputText, UInt32 line, UInt32 offsetInLine)
+        private Boolean ShouldRequestAutoComplete(String lastInputText, UInt32 line, UInt32 offsetInLine)
         {
             // Only single-character input is considered. Pastes, multi-character insertions,
             // deletions and whitespace never trigger completion.

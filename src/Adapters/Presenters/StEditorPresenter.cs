@@ -85,7 +85,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
         protected readonly    MessageRegistrator                     Registrator;
         /// <summary>
         /// A single typed character from this set always asks for completions, without the
-        /// identifier check in IsShouldRequestAutoComplete.
+        /// identifier check in ShouldRequestAutoComplete.
         /// </summary>
         private static readonly ImmutableArray<char> TriggerCharacter = [':', '.', '\'', '('];
         private OnlineVariablesPresenter? _onlineVariablesPresenter;
@@ -436,9 +436,9 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
                                                                                    lastChange.EndOffset,
                                                                                    GetSourceCode())))
                                  : Some(new Unit())
-                                   .Where(_ => IsShouldRequestAutoComplete(lastChange.NewText,
-                                                                           lastChange.EndLine, 
-                                                                           lastChange.EndOffset))
+                                   .Where(_ => ShouldRequestAutoComplete(lastChange.NewText,
+                                                                         lastChange.EndLine, 
+                                                                         lastChange.EndOffset))
                                    .Map(_ => CreateRequestCompletionList(lastChange.EndOffset, 
                                                                          lastChange.EndLine, 
                                                                          lastChange.NewText.Last())));
@@ -580,7 +580,7 @@ namespace StEditor.Infrastructure.Adapters.Presenters;
         /// or underscore. Example: typing "3" after "x2" walks back to 'x' and returns true; typing
         /// "5" in "105" stops at '1' and returns false.
         /// </summary>
-        private bool IsShouldRequestAutoComplete(string lastInputText, uint line, uint offsetInLine)
+        private bool ShouldRequestAutoComplete(string lastInputText, uint line, uint offsetInLine)
         {
             if (string.IsNullOrWhiteSpace(lastInputText) || lastInputText.Length != 1) return false;
 
