@@ -107,7 +107,7 @@ internal class TextEditorPresenter : ObservableObject
         return Prelude
             .TryCatch(() => caret
                 .AsOption()
-                .Map(car => car.Offset)
+                .Map(c => c.Offset)
                 .Map(GetLspPosition)
                 .Tap(line => _sourceCodeChangesAggregator.Send(SourceCodeChanged.AsReset(line.line, line.offset))))
             .OnFailure(exception => _errorHandler.Send(exception))

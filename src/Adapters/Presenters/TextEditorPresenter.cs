@@ -157,13 +157,12 @@ internal class TextEditorPresenter : ObservableObject
     {
         return Prelude.TryCatch(async () =>
                         {
-                            Option<(uint, uint)> option = 
-                                caret.AsOption()
-                                     .Map(car => car.Offset)
-                                     .Map(GetLspPosition);
-                            return await option.Tap(line =>
-                                               _sourceCodeChangesAggregator
-                                                  .Send(SourceCodeChanged.AsReset(line.Item2, line.Item1)));
+                            return await caret.AsOption()
+                                              .Map(c => c.Offset)
+                                              .Map(GetLspPosition)
+                                              .Tap(position =>
+                                                   _sourceCodeChangesAggregator
+                                                      .Send(SourceCodeChanged.AsReset(position.Line, position.Character)));
                         })
                      .OnFailure(exception => _errorHandler.Send(exception))
                      .Ignore();
@@ -186,17 +185,17 @@ internal class TextEditorPresenter : ObservableObject
                                                               BreakpointDisplayState.Unresolved))
                          .Tap(breakpoint => BreakpointMarginViewModel.Breakpoints.Add(breakpoint))
                          .Map(breakpoint =>
-                          (new BreakpointData(breakpoint.Anchor.Line,
-                                              ToBreakpointOffset(breakpoint.Anchor.Column),
-                                              breakpoint.State,
-                                              _componentUId,
-                                              _fileName),
-                           _addNewBreakpointServiceFactory.Create()))
-                         .Tap(tuple => tuple.Item2
+                          (breakpointData: new BreakpointData(breakpoint.Anchor.Line,
+                                                              ToBreakpointOffset(breakpoint.Anchor.Column),
+                                                              breakpoint.State,
+                                                              _componentUId,
+                                                              _fileName),
+                           service: _addNewBreakpointServiceFactory.Create()))
+                         .Tap(tuple => tuple.service
                                              .Send(ViewModel.IsOnlineModeEnabled
-                                                       ? (object)new ConfigureForOnlineMode(tuple.Item1, _editorUrn)
-                                                       : new ConfigureForOfflineMode(tuple.Item1, _editorUrn))
-                                             .Then(() => tuple.Item2.Start()))
+                                                       ? (object)new ConfigureForOnlineMode(tuple.breakpointData, _editorUrn)
+                                                       : new ConfigureForOfflineMode(tuple.breakpointData, _editorUrn))
+                                             .Then(() => tuple.service.Start()))
                          .Ignore();
     }
     
@@ -304,16 +303,16 @@ internal class TextEditorPresenter : ObservableObject
     internal bool UpdateDiagnosticMessages(uint line, uint character)
     {
         ViewModel.PopupMessages.Clear();
-        foreach (PopupMessageViewModel polkaDot in ViewModel.DiagnosticRanges
-                                                            .Where(d => IsInRange(d, line, character))
-                                                            .OrderBy(d => d.EditorDiagnosticSeverity)
-                                                            .Select(d => new PopupMessageViewModel
-                                                                         {
-                                                                             IconType = d.EditorDiagnosticSeverity,
-                                                                             Text = d.Message
-                                                                         }))
+        foreach (PopupMessageViewModel popupMessage in ViewModel.DiagnosticRanges
+                                                                .Where(d => IsInRange(d, line, character))
+                                                                .OrderBy(d => d.EditorDiagnosticSeverity)
+                                                                .Select(d => new PopupMessageViewModel
+                                                                             {
+                                                                                 IconType = d.EditorDiagnosticSeverity,
+                                                                                 Text = d.Message
+                                                                             }))
         {
-            ViewModel.PopupMessages.Add(polkaDot);
+            ViewModel.PopupMessages.Add(popupMessage);
         }
 
         return ViewModel.PopupMessages.Count > 0;
@@ -369,8 +368,8 @@ internal class TextEditorPresenter : ObservableObject
                                          : (startPosition: GetLspPosition(e.Offset), endPosition  : GetLspPosition(newOffset)))
                    .Tap(tuple => _sourceCodeChangesAggregator
                                      .Send(SourceCodeChanged
-                                              .AsChanged(tuple.startPosition.Item2, tuple.endPosition.Item2,
-                                                  tuple.startPosition.Item1, tuple.endPosition.Item1, 
+                                              .AsChanged(tuple.startPosition.Line, tuple.endPosition.Line,
+                                                  tuple.startPosition.Character, tuple.endPosition.Character, 
                                                e.InsertedText.TextLength > 0
                                                    ? e.InsertedText.Text
                                                    : string.Empty)));

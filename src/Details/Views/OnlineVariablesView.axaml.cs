@@ -21,7 +21,7 @@ public partial class OnlineVariablesView : UserControl
             if(this.DataContext is not OnlineVariablesPresenter presenter)
                 return Disposable.Empty;
             Window? forceWindow = null;
-            var disposee = presenter.ForceWindowRegistrator.Register(
+            var registration = presenter.ForceWindowRegistrator.Register(
                 (p, x, y) =>
                 {
                     forceWindow?.Close();
@@ -30,7 +30,7 @@ public partial class OnlineVariablesView : UserControl
             return Disposable.Create(() =>
             {
                 forceWindow?.Close();
-                disposee.Dispose();
+                registration.Dispose();
             });
         });
     }
