@@ -163,7 +163,7 @@ namespace StEditor.Infrastructure.Adapters.Margins
         /// <inheritdoc/>
         protected override void OnPointerPressed(PointerPressedEventArgs e)
             => GetLineNumberBy(e)
-                .Tap((Action<int>)ToggleBreakpoint)
+                .Tap(ToggleBreakpoint)
                 .Tap(_ => TextView?.Redraw(GetVisualLineBy(e)))
                 .Tap(_ => e.Handled = true);
 
