@@ -1,5 +1,4 @@
-// Stand-in for the host's sequential dispatcher of view messages: one message at a time, in order.
-// Its namespace is AgentModel.Contract because the files that use it import no EditorModule namespace.
+// Stand-in for the maker's AgentModel library: the sequential dispatcher of view messages, one message at a time, in order.
 namespace AgentModel.Contract;
 
 public interface ISequentiallyMessageDispatcher
