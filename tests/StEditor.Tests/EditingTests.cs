@@ -124,7 +124,8 @@ public class EditingTests
 
         // A selection from line 2 to the caret line goes first, and the line comes in where it began.
         var lineCount = document.LineCount;
-        editor.Select(document.GetLineByNumber(2).Offset + 2, document.GetLineByNumber(5).Offset + 1 - document.GetLineByNumber(2).Offset - 2);
+        var start = document.GetLineByNumber(2).Offset + 2;
+        editor.Select(start, document.GetLineByNumber(5).Offset + 1 - start);
         window.KeyPressQwerty(PhysicalKey.V, RawInputModifiers.Control);
         await TestHost.Until(() => document.LineCount == lineCount - 2);
         Assert.Equal(copied, document.GetText(document.GetLineByNumber(2)));
